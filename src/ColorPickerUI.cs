@@ -74,15 +74,15 @@ public class ColorPickerUI : MonoBehaviour,
         normalizedY = normalizedY * 0.5f + 0.5f;
 
         // Example: a 256-pixel palette with boundaryPixelSize 8 gives checkRange 240. normalizedX
-        // 0.5 picks x = 8 + 120 = 128, and 1.0 picks 248, inside the clamp of 8..248.
+        // 0.5 picks x = 8 + 120 = 128, and 1.0 picks 248, clamped to the last inner pixel 247.
         int checkRange = colorPallet.width - boundaryPixelSize * 2;
         int checkRangeY = colorPallet.height - boundaryPixelSize * 2;
         // GetPixel needs the palette texture to be readable.
         Color selected = colorPallet.GetPixel(
             Mathf.Clamp(boundaryPixelSize + (int) (checkRange * normalizedX), boundaryPixelSize,
-                colorPallet.width - boundaryPixelSize),
+                colorPallet.width - boundaryPixelSize - 1),
             Mathf.Clamp(boundaryPixelSize + (int) (checkRangeY * normalizedY), boundaryPixelSize,
-                colorPallet.height - boundaryPixelSize)
+                colorPallet.height - boundaryPixelSize - 1)
         );
         colorManager.SetColor(selected);
         colorPicker.color = selected;

@@ -44,7 +44,7 @@ public class EmptyInputHandler : MonoBehaviour
     private void OnJoinRoom(JoinRoomBst obj)
     {
         // 有玩家加入，则无论什么情况先设为不空闲
-        this.timer = Mathf.Min(this.timer, this.considerAsEmptyTime * 0.5f);
+        this.timer = 0;
     }
 
     // Update is called once per frame

@@ -108,11 +108,14 @@ public class Main : MonoBehaviour
         }
 
         /// <summary>
-        /// Shows the activation UI whether hasActivation is true or false.
+        /// Shows the activation UI only when the device is not activated.
         /// </summary>
         public override void OnActivationCheck(bool hasActivation)
         {
-            main.showActivationUI();
+            if (!hasActivation)
+            {
+                main.showActivationUI();
+            }
         }
     }
 

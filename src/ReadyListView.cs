@@ -54,11 +54,6 @@ public class ReadyListView : FadeableView
         NetworkManager.TryGetCurrentRoom(out var room);
         this.SyncWithRoomInfo(room);
         lastAmIOwner = NetworkManager.AmIOwner();
-
-        if (readyButtonShadow != null)
-        {
-            readyButtonShadow.enabled = IsReady;
-        }
     }
 
     void OnDisable()

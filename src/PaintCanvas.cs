@@ -1,0 +1,130 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using TMPro;
+using Unity.Collections;
+using UnityEngine;
+using UnityEngine.UI;
+
+// 作画画布：题目、倒计时、提交画作（手动提交或到时自动提交）
+public class PaintCanvas : FadeableView
+{
+    public PaintView paintView;
+    public UserWaitingView waitingView;
+    public ErrorDialog errorDialog;
+    public TextMeshProUGUI questionText;
+    public TextMeshProUGUI timerText;
+    public Image circle;
+    public Button submitButton;
+
+    private DateTime createTime;
+    private float totalDuration;
+    private int currentRound;
+    // 已提交或正在提交
+    private bool submitted;
+    // 时间已到（只自动提交一次）
+    private bool timeOut;
+
+    private void OnDisable()
+    {
+        waitingView.Hide();
+    }
+
+    public void SetTime(string question, DateTime startUTC, float seconds, int round)
+    {
+        questionText.text = question;
+        createTime = startUTC;
+        totalDuration = seconds;
+        currentRound = round;
+        submitted = false;
+        timeOut = false;
+        submitButton.interactable = true;
+        waitingView.Hide();
+        UpdateTimer(true);
+    }
+
+    private void Update()
+    {
+        if (UpdateTimer(false) <= 0 && !timeOut)
+        {
+            timeOut = true;
+            submitButton.interactable = false;
+            if (!submitted)
+            {
+                Debug.Log("作画时间到，自动提交画作");
+                StartCoroutine(Submit());
+            }
+        }
+    }
+
+    private float UpdateTimer(bool forceUpdate)
+    {
+        var elapsedSeconds = (float)(NetworkManager.GetCurrentServerUTC() - createTime).TotalSeconds;
+        var offset = totalDuration - Mathf.Clamp(elapsedSeconds, 0, totalDuration);
+        var str = Mathf.RoundToInt(offset).ToString();
+        circle.fillAmount = totalDuration > 0 ? offset / totalDuration : 0;
+        if (forceUpdate || timerText.text != str)
+        {
+            timerText.text = str;
+        }
+        return offset;
+    }
+
+    public void OnSubmitClicked()
+    {
+        if (submitted || timeOut) return;
+        if (paintView.IsPaintGraphEmpty())
+        {
+            SimpleAlertView.Show(2, "画布还是空的，先画点什么吧！");
+            return;
+        }
+        StartCoroutine(Submit());
+    }
+
+    private IEnumerator Submit()
+    {
+        submitted = true;
+        submitButton.interactable = false;
+        var round = currentRound;
+
+        var buffer = new List<PaintData>();
+        paintView.CurrentPaintToData(buffer, Allocator.Persistent);
+        // 空画布也要提交一块空画作
+        if (buffer.Count == 0)
+        {
+            buffer.Add(default);
+        }
+        var chunks = new string[buffer.Count];
+        for (var i = 0; i < buffer.Count; i++)
+        {
+            chunks[i] = buffer[i].ToJson();
+            buffer[i].Dispose();
+        }
+        Debug.Log($"提交第{round}轮的画作，共{chunks.Length}块");
+
+        var succeed = true;
+        for (var i = 0; i < chunks.Length && succeed; i++)
+        {
+            succeed = false;
+            yield return NetworkManager.SendToServer(NetworkCommand.PlayerSubmitPaint.Get(i, chunks.Length, chunks[i]), 3, errorDialog, _ => succeed = true);
+        }
+        // 已进入下一轮，不再处理
+        if (round != currentRound) yield break;
+
+        if (!succeed)
+        {
+            SimpleAlertView.Show(2, "画作提交失败，请重试");
+            submitted = false;
+            submitButton.interactable = !timeOut;
+            yield break;
+        }
+
+        if (NetworkManager.TryGetMyPlayerInfo(out var selfPlayerInfo))
+        {
+            var mask = (UserSharedBooleanMask)selfPlayerInfo.CustomPlayerStatus;
+            mask[UserSharedBooleanType.PaintSubmitted] = true;
+            StartCoroutine(NetworkManager.ChangePlayerProperties(mask, true));
+        }
+        waitingView.Show(UserSharedBooleanType.PaintSubmitted);
+    }
+}

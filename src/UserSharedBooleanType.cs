@@ -1,0 +1,9 @@
+// UserSharedBooleanMask中的位
+public enum UserSharedBooleanType
+{
+    IsReady,
+    WordChosen,
+    PaintSubmitted,
+    AnswerSubmitted,
+    Rated,
+}
