@@ -17,6 +17,7 @@ public class GameScene
     public readonly Dictionary<string, object> Objects = new();
     readonly Dictionary<Type, Component> single = new();
     readonly List<(GameObject go, bool active)> roots = new();
+    public IEnumerable<GameObject> Roots => roots.Select(r => r.go);
 
     public T Get<T>(string name) => Objects[name] switch
     {
@@ -36,7 +37,7 @@ public class GameScene
         return go;
     }
 
-    // A view or widget of the scene: the one every field of its type is wired to.
+    // A view or widget: every field of its type is wired to it.
     T Add<T>(string name, Component parent = null, bool active = true) where T : Component
     {
         var c = Obj(name, parent, active).AddComponent<T>();
@@ -59,8 +60,8 @@ public class GameScene
 
     static RenderTexture Rt(string name) => new(128, 128, 0) { name = name };
 
-    // Fills each empty serialized field: the scene object of that name or type, else a new child
-    // (UI leaves, nodes' parts), a CanvasGroup on the view itself, or a placeholder asset.
+    // Fills each empty serialized field: the scene object of that name or type, else a new child,
+    // a CanvasGroup on the view itself, or a placeholder asset.
     void Wire(Component c)
     {
         for (var t = c.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
@@ -106,9 +107,7 @@ public class GameScene
         var s = new GameScene();
         var gsc = s.Add<GameStateController>("gameStateController");
         s.Add<LogoSceneController>("logoController");
-        var menu = s.Obj("startMenuView", null);
-        s.Objects["startMenuView"] = menu;
-        var t = menu.transform;
+        var t = s.Child<Transform>("startMenuView", null);
         s.Child<TextMeshProUGUI>("versionText", t);
         s.Child<Button>("startMenuStartGameButton", t);
         s.Child<TextMeshProUGUI>("launchingText", s.Child<Transform>("launchingTextRoot", t));
@@ -130,8 +129,8 @@ public class GameScene
         s.Add<EmptyInputHandler>("emptyInputHandler").readyCounterDown = clock.gameObject;
         s.Add<BanStateChecker>("banStateChecker").autoCheckDuration = 60;
 
-        // Painting: the drawing canvas is the first child of paintView.root; restored lines, the
-        // fallback sprite and the screenshot camera sit under an always active object.
+        // The drawing canvas is paintView.root's first child; restored lines, the fallback sprite and
+        // the screenshot camera are under an always active object.
         var paint = s.Add<PaintView>("paintView", null, false);
         var root = paint.root = s.Child<Transform>("paintView.root", paint);
         var canvas = s.Child<Transform>("paintView.root.canvas", root);
@@ -161,18 +160,19 @@ public class GameScene
         (picker.colorPickArea = s.Child<RectTransform>("colorPickerUI.colorPickArea", picker)).sizeDelta = new Vector2(256, 256);
 
         var report = s.Add<ReportWindowView>("reportWindow", null, false);
-        report.allToggles = new[] { "不适当的画作", "色情低俗", "辱骂他人", "政治敏感" }.Select((r, i) =>
-        {
-            var tg = s.Child<Toggle>("reportWindow.allToggles" + i, report);
-            s.Child<TextMeshProUGUI>($"reportWindow.allToggles{i}.label", tg).text = r;
-            return tg;
-        }).ToArray();
+        report.allToggles = s.Nodes<Toggle>("reportWindow.allToggles", 4, report).ToArray();
+        foreach (var (tg, r) in report.allToggles.Zip(new[] { "不适当的画作", "色情低俗", "辱骂他人", "政治敏感" }))
+            s.Child<TextMeshProUGUI>(tg.name + ".label", tg).text = r;
         report.defaultToggle = report.allToggles[0];
         var rewind = s.Add<RewindView>("rewindView", null, false);
         rewind.rewindNodes = s.Nodes<RewindNode>("rewindNodes", 16, rewind, false);
         var choose = s.Add<RewindChooseView>("rewindChooseView", null, false);
         choose.nodes = s.Nodes<RewindChooseNode>("rewindChooseNodes", 12, choose);
-        foreach (var n in choose.nodes) n.interactionButton.onValueChanged.AddListener(n.OnToggleValueChanged);
+        foreach (var n in choose.nodes)
+        {
+            n.interactionButton.onValueChanged.AddListener(n.OnToggleValueChanged);
+            n.yoursText.text = "我的画作";
+        }
         var rank = s.Add<RewardRankView>("rewardRankView", null, false);
         rank.nodes = s.Nodes<RewardRankNode>("rewardRankNodes", 12, rank);
 
@@ -196,6 +196,9 @@ public class GameScene
 
         // Inspector values that the wiring leaves to the designer
         bar.text.text = "登录即代表同意<link=\"user\">《用户协议》</link>和<link=\"privacy\">《隐私政策》</link>";
+        var dialog = (ErrorDialog)s.Objects["errorDialog"];
+        dialog.yesText.transform.SetParent(dialog.yesButton.transform);
+        dialog.noText.transform.SetParent(dialog.noButton.transform);
         rooms.emptyAlert.text = "当前没有房间，快来创建一个吧！";
         settings.timeNode.formatIfDataIsInt = "{0}秒";
         settings.roundNode.formatIfDataIsInt = "{0}轮";
@@ -210,21 +213,21 @@ public class GameScene
         return s;
     }
 
-    // Test JSONs of GameStateController per stage; @me/@prev/@other/@ids/@cups are the room's players.
+    // Test JSONs of GameStateController per stage (Version 7); @me/@prev/@other/@ids/@cups: the room's players.
     static readonly Dictionary<string, string> tests = new()
     {
-        ["prepareJson"] = """{"Stage":"Prepare","Version":7}""",
-        ["prepareTickJson"] = """{"Stage":"PrepareTick","Version":7,"TotalTickTime":5}""",
-        ["testJson"] = """{"Stage":"Choosing","Version":7,"TotalTickTime":20,"NowRound":1,"TotalRound":4,"Selection":["苹果","长颈鹿","火锅"]}""",
-        ["paintJson"] = """{"Stage":"Painting","Version":7,"TotalTickTime":90,"NowRound":2,"TotalRound":4,"Question":"长颈鹿","PrevPlayerID":@prev}""",
-        ["answerJson"] = """{"Stage":"Answering","Version":7,"TotalTickTime":30,"NowRound":3,"TotalRound":4,"PrevPlayerID":@prev,"ConfirmState":"ValueOnLine","Paints":{@prev:图片JSON}}""",
-        ["rewind1Json"] = """{"Stage":"Rewinding","Version":7,"RewindingType":"Choose","NowLoop":1,"TotalLoop":2,"NowRound":1,"ThisPlayerID":@me,"Text":"长颈鹿","ConfirmState":"ValueOnLine"}""",
-        ["rewind2Json"] = """{"Stage":"Rewinding","Version":7,"RewindingType":"Answer","NowLoop":1,"TotalLoop":2,"NowRound":2,"ThisPlayerID":@prev,"Answer":"斑马","ConfirmState":"ValueOnLine"}""",
-        ["rewind3Json"] = """{"Stage":"Rewinding","Version":7,"RewindingType":"Paint","NowLoop":1,"TotalLoop":2,"NowRound":3,"ThisPlayerID":@other,"Question":"斑马","Paint":图片JSON,"ConfirmState":"ValueOnLine"}""",
-        ["rateJson"] = """{"Stage":"Rating","Version":7,"TotalTickTime":20,"RatingPlayers":@ids}""",
-        ["ownerRateJson"] = """{"Stage":"OwnerRating","Version":7,"TotalTickTime":20,"RatingPlayers":@ids}""",
-        ["ownerRateConfirmedJson"] = """{"Stage":"OwnerRatingConfirmed","Version":7,"RatingPlayers":@ids,"RewardPlayerID":@other}""",
-        ["rankJson"] = """{"Stage":"Final","Version":7,"Cups":@cups}""",
+        ["prepareJson"] = """{"Stage":"Prepare"}""",
+        ["prepareTickJson"] = """{"Stage":"PrepareTick","TotalTickTime":5}""",
+        ["testJson"] = """{"Stage":"Choosing","TotalTickTime":20,"NowRound":1,"TotalRound":4,"Selection":["苹果","长颈鹿","火锅"]}""",
+        ["paintJson"] = """{"Stage":"Painting","TotalTickTime":90,"NowRound":2,"TotalRound":4,"Question":"长颈鹿","PrevPlayerID":@prev}""",
+        ["answerJson"] = """{"Stage":"Answering","TotalTickTime":30,"NowRound":3,"TotalRound":4,"PrevPlayerID":@prev,"ConfirmState":"ValueOnLine","Paints":{@prev:图片JSON}}""",
+        ["rewind1Json"] = """{"Stage":"Rewinding","RewindingType":"Choose","NowLoop":1,"TotalLoop":2,"NowRound":1,"ThisPlayerID":@me,"Text":"长颈鹿","ConfirmState":"ValueOnLine"}""",
+        ["rewind2Json"] = """{"Stage":"Rewinding","RewindingType":"Answer","NowLoop":1,"TotalLoop":2,"NowRound":2,"ThisPlayerID":@prev,"Answer":"斑马","ConfirmState":"ValueOnLine"}""",
+        ["rewind3Json"] = """{"Stage":"Rewinding","RewindingType":"Paint","NowLoop":1,"TotalLoop":2,"NowRound":3,"ThisPlayerID":@other,"Question":"斑马","Paint":图片JSON,"ConfirmState":"ValueOnLine"}""",
+        ["rateJson"] = """{"Stage":"Rating","TotalTickTime":20,"RatingPlayers":@ids}""",
+        ["ownerRateJson"] = """{"Stage":"OwnerRating","TotalTickTime":20,"RatingPlayers":@ids}""",
+        ["ownerRateConfirmedJson"] = """{"Stage":"OwnerRatingConfirmed","RatingPlayers":@ids,"RewardPlayerID":@other}""",
+        ["rankJson"] = """{"Stage":"Final","Cups":@cups}""",
     };
 
     string roomId;
@@ -244,7 +247,7 @@ public class GameScene
         string J(object o) => JsonConvert.SerializeObject(o ?? "");
         var gsc = (GameStateController)Objects["gameStateController"];
         foreach (var (field, json) in tests)
-            typeof(GameStateController).GetField(field).SetValue(gsc, json
+            typeof(GameStateController).GetField(field).SetValue(gsc, json.Insert(1, "\"Version\":7,")
                 .Replace("@me", J(me))
                 .Replace("@prev", J(i < 0 ? null : seen[(i + seen.Count - 1) % seen.Count]))
                 .Replace("@other", J(seen.FirstOrDefault(x => x != me) ?? me))

@@ -7,6 +7,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using IndieStudio.DrawingAndColoring.Logic;
+using LeTai.TrueShadow;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -60,10 +62,10 @@ static class Program
         var eq = line.IndexOf(" = ", StringComparison.Ordinal);
         if (eq > 0)
         {
-            var o = scene.Objects[line[..eq].Trim()];
+            var o = line[..eq].Trim();
             var text = line[(eq + 3)..];
-            if (Find<Toggle>(o) is { } tg) tg.isOn = bool.Parse(text);
-            else Find<TMP_InputField>(o).text = text;
+            if (scene.Get<Toggle>(o) is { } tg) tg.isOn = bool.Parse(text);
+            else scene.Get<TMP_InputField>(o).text = text;
             return;
         }
         switch (verb)
@@ -74,8 +76,8 @@ static class Program
             case "resume": Frames.SendApplicationMessage("OnApplicationPause", false); return;
             case "quit": Application.Quit(); return;
             case "wait": busyUntil = Now + double.Parse(rest); return;
-            case "screen": Screen(); return;
-            case "draw": scene.Get<IndieStudio.DrawingAndColoring.Logic.GameManager>("drawManager").DrawStroke(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(p => (Vector3)Vec(p)).ToArray()); return;
+            case "screen": foreach (var g in scene.Roots) Screen(g.transform, ""); return;
+            case "draw": GameManager.instance.DrawStroke(rest.Split(' ').Select(p => (Vector3)Vec(p)).ToArray()); return;
             case "press": Picker().OnPointerDown(Ped(rest)); return;
             case "drag":
                 var p = Picker();
@@ -84,9 +86,9 @@ static class Program
                 p.OnDrag(Ped(rest));
                 return;
             case "release":
-                if (dragging) Picker().OnEndDrag(Ped("0,0"));
+                if (dragging) Picker().OnEndDrag(null);
                 dragging = false;
-                Picker().OnPointerUp(Ped("0,0"));
+                Picker().OnPointerUp(null);
                 return;
             case "click": scene.Get<PrivacyBar>("privacyBar").OnPointerClick(Ped(rest)); return;
             case "alt":
@@ -102,76 +104,75 @@ static class Program
     static Vector2 Vec(string s) { var v = s.Split(','); return new Vector2(float.Parse(v[0]), float.Parse(v[1])); }
     static PointerEventData Ped(string s) => new PointerEventData(null) { position = Vec(s) };
 
-    static T Find<T>(object o) where T : Component => o switch
-    {
-        T t => t,
-        GameObject g => g.GetComponent<T>(),
-        Component c => c.GetComponent<T>(),
-        _ => null,
-    };
-
-    // <object>.<Method> [args]: a tap or UI event by reflection
+    // <object>.<Method> [args]: a tap or UI event by reflection (also the private Test hook: a word
+    // naming a string field of the object, e.g. "gameStateController.Test rankJson", gives its value)
     static void Call(string verb, string rest)
     {
         var dot = verb.LastIndexOf('.');
-        if (dot < 0 || !scene.Objects.TryGetValue(verb[..dot], out var target))
+        scene.Objects.TryGetValue(verb[..Math.Max(dot, 0)], out var target);
+        var type = target?.GetType();
+        var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var m = type?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+            .Where(x => x.Name == verb[(dot + 1)..])
+            .OrderBy(x => Math.Abs(x.GetParameters().Length - words.Length))
+            .FirstOrDefault();
+        if (m == null)
         {
             Debug.LogWarning("未知命令: " + verb);
             return;
         }
-        var name = verb[(dot + 1)..];
         if (target is GameStateController) scene.UseRoomPlayers();
-        var words = rest.Length == 0 ? Array.Empty<string>() : rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var m = target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
-            .Where(x => x.Name == name)
-            .OrderBy(x => Math.Abs(x.GetParameters().Length - words.Length))
-            .First();
         var ps = m.GetParameters();
         var args = new object[ps.Length];
         for (var i = 0; i < ps.Length; i++)
         {
-            if (i >= words.Length) { args[i] = ps[i].HasDefaultValue ? ps[i].DefaultValue : null; continue; }
-            var w = i == ps.Length - 1 ? string.Join(' ', words[i..]) : words[i];
             var t = ps[i].ParameterType;
-            args[i] = t == typeof(string) ? w
+            var w = i >= words.Length ? null : i == ps.Length - 1 ? string.Join(' ', words[i..]) : words[i];
+            args[i] = w == null ? (ps[i].HasDefaultValue ? ps[i].DefaultValue : null)
+                : t == typeof(string) ? type.GetField(w)?.GetValue(target) as string ?? w
                 : t.IsEnum ? Enum.Parse(t, w)
                 : t.IsPrimitive ? Convert.ChangeType(w, t, CultureInfo.InvariantCulture)
                 : scene.Objects[w];
         }
-        var r = m.Invoke(target, args);
-        if (r is IEnumerator co && target is MonoBehaviour mb) mb.StartCoroutine(co);
+        if (m.Invoke(target, args) is IEnumerator co) ((MonoBehaviour)target).StartCoroutine(co);
     }
 
-    // What the stand-in renderer shows: each shown named object with its texts, images and buttons.
-    static void Screen()
+    // What the stand-in renderer shows: each shown named object, indented under its parent, with
+    // its texts, images and buttons.
+    static void Screen(Transform t, string indent)
     {
-        foreach (var (name, o) in scene.Objects)
+        var g = t.gameObject;
+        if (!g.activeInHierarchy || g.GetComponent<Canvas>() is { enabled: false }) return;
+        var comps = g.GetComponents<Component>().Skip(1).ToArray();
+        // objects that draw nothing themselves (managers, cameras) get no line
+        if (scene.Objects.ContainsKey(g.name) && !(comps.Length > 0 && comps.All(c => Headless.Contains(c.GetType().Name))))
         {
-            var g = (o as Component)?.gameObject ?? o as GameObject;
-            if (g?.name != name || !g.activeInHierarchy) continue;
-            for (var p = g.transform; p; p = p.parent)
-                if (p.GetComponent<Canvas>() is { enabled: false }) g = null;
-            if (g == null) continue;
-            var s = name;
-            foreach (var c in g.GetComponents<Component>())
+            var n = Enumerable.Range(0, t.childCount).Count(i => t.GetChild(i).GetComponent<LineRenderer>() is { enabled: true });
+            var s = n > 0 ? $" 线条×{n}" : "";
+            foreach (var c in comps)
                 s += c switch
                 {
-                    TMP_Text t when t.enabled && t.text != "" => $" \"{t.GetParsedText().Replace("\n", " / ")}\"",
+                    TMP_Text x when x.enabled && x.text != "" => $" \"{x.GetParsedText().Replace("\n", " / ")}\"",
                     TMP_InputField f => $" 输入[{f.text}]",
                     Button b => b.interactable ? " [按钮]" : " [按钮:不可用]",
-                    Toggle t => t.isOn ? " [开]" : " [关]",
+                    Toggle x => (x.isOn ? " [开" : " [关") + (x.interactable ? "]" : ":不可用]"),
                     RawImage r when r.enabled => $" 图像({r.texture?.name})",
-                    Image i when i.enabled => $" 图片({i.overrideSprite?.name}){Hex(i.color)}",
+                    Image i when i.enabled => $" 图片{(i.overrideSprite ? $"({i.overrideSprite.name})" : "")}{(i.color == Color.white ? "" : Hex(i.color))}",
+                    TrueShadow x when x.enabled => " 阴影",
                     CanvasGroup { alpha: < 1 } cg => $" 透明度{cg.alpha:0.##}",
                     _ => "",
                 };
-            Console.WriteLine(s);
+            // a widget whose graphic is off shows nothing
+            if (s != "" || !comps.Any(c => c is Graphic or TrueShadow))
+            {
+                Console.WriteLine(indent + g.name + s);
+                indent += "  ";
+            }
         }
+        for (var i = 0; i < t.childCount; i++) Screen(t.GetChild(i), indent);
     }
 
-    static string Hex(Color c)
-    {
-        Color32 k = c;
-        return c == Color.white ? "" : $" #{k.r:X2}{k.g:X2}{k.b:X2}";
-    }
+    static string Hex(Color32 k) => $" #{k.r:X2}{k.g:X2}{k.b:X2}";
+    static readonly string[] Headless = ("Camera SpriteRenderer ScrollRect GameStateController UIViewTransitionManager EmptyInputHandler " +
+        "BanStateChecker LineRendererPool ErrorCodeMessages FrameRateController UmengAndroidLifeCycleCallBack SimpleAlertView GameManager ColorManager").Split(' ');
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Threading.Tasks;
+using System.Threading;
 using com.unity.mgobe;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -13,11 +13,12 @@ public static class NetworkManager
 {
     // 等待服务器回复的秒数（真实时间）
     const double timeoutSeconds = 10;
-    const int reconnectMilliseconds = 2000;
+    const double reconnectSeconds = 2;
 
     static MgobeClient client;
     static Room currentRoom;
-    static TimeSpan serverTimeOffset;
+    static DateTime serverTimeBase = DateTime.UtcNow;
+    static double localTimeBase;
 
     public static string MyPlayerId { get; private set; }
 
@@ -30,8 +31,6 @@ public static class NetworkManager
     public static event Action<RecvFromGameSvrBst> onMessageFromServer;
     public static event Action<RecvFromClientBst> onMessageFromOtherPlayer;
     public static event Action<bool> onMyConnectionStatusChanged;
-
-    #region 状态
 
     public static bool TryGetCurrentRoom(out Room room)
     {
@@ -58,12 +57,14 @@ public static class NetworkManager
         return info != null;
     }
 
+    // 以引擎的时钟推算服务器时间
     public static void SyncServerTime(DateTime serverNow)
     {
-        serverTimeOffset = serverNow - DateTime.UtcNow;
+        serverTimeBase = serverNow;
+        localTimeBase = Time.realtimeSinceStartupAsDouble;
     }
 
-    public static DateTime GetCurrentServerUTC() => DateTime.UtcNow + serverTimeOffset;
+    public static DateTime GetCurrentServerUTC() => serverTimeBase.AddSeconds(Time.realtimeSinceStartupAsDouble - localTimeBase);
 
     static void SetRoom(RoomInfo info)
     {
@@ -86,10 +87,6 @@ public static class NetworkManager
         }
     }
 
-    #endregion
-
-    #region 连接
-
     public static IEnumerator Initialize(string deviceId, string appId, string key, string url, ErrorDialog errorDialog)
     {
         MyPlayerId = deviceId;
@@ -98,7 +95,7 @@ public static class NetworkManager
         client = new MgobeClient(url, deviceId);
         client.OnDisconnected += OnDisconnected;
         client.OnJoinRoom += b => { UpdateRoom(b.RoomInfo); onJoinRoom?.Invoke(b); };
-        client.OnLeaveRoom += b => { UpdateRoom(b.RoomInfo); onLeaveRoom?.Invoke(b); };
+        client.OnLeaveRoom += b => { onLeaveRoom?.Invoke(b); UpdateRoom(b.RoomInfo); };
         client.OnRemovePlayer += b =>
         {
             if (!IsMe(b.RemovePlayerId)) UpdateRoom(b.RoomInfo);
@@ -135,32 +132,44 @@ public static class NetworkManager
     {
         Debug.LogWarning("与服务器断开连接");
         onMyConnectionStatusChanged?.Invoke(false);
-        Reconnect(client);
+        // 同一账号在别处登录时不再重连
+        if (!client.Replaced) Reconnect(client);
     }
 
-    // 每隔一段时间重连，成功后同步房间
+    // 隔一段游戏时间重连（逐帧Post等待），成功后同步房间
     static void Reconnect(MgobeClient c)
     {
-        Task.Delay(reconnectMilliseconds).ContinueWith(_ => c.Connect(r =>
+        var due = Time.realtimeSinceStartupAsDouble + reconnectSeconds;
+        var context = SynchronizationContext.Current;
+        void Wait(object _)
         {
             if (c != client) return;
-            if (r.Code != 0)
+            if (Time.realtimeSinceStartupAsDouble < due)
             {
-                Reconnect(c);
+                context.Post(Wait, null);
                 return;
             }
-            SyncServerTime(DateTime.UnixEpoch.AddMilliseconds((long)r.Data));
-            c.GetMyRoom(m =>
+            c.Connect(r =>
             {
-                if (m.Code == 0)
+                if (r.Code != 0)
                 {
-                    if (m.Data is RoomInfo info) SetRoom(info);
-                    else LeftRoom();
+                    Reconnect(c);
+                    return;
                 }
-                Debug.Log("重新连接服务器");
-                onMyConnectionStatusChanged?.Invoke(true);
+                SyncServerTime(DateTime.UnixEpoch.AddMilliseconds((long)r.Data));
+                c.GetMyRoom(m =>
+                {
+                    if (m.Code == 0)
+                    {
+                        if (m.Data is RoomInfo info) SetRoom(info);
+                        else LeftRoom();
+                    }
+                    Debug.Log("重新连接服务器");
+                    onMyConnectionStatusChanged?.Invoke(true);
+                });
             });
-        }));
+        }
+        context.Post(Wait, null);
     }
 
     // 等待回复，超时则为错误码2
@@ -187,10 +196,6 @@ public static class NetworkManager
         }
         return false;
     }
-
-    #endregion
-
-    #region 房间
 
     static PlayerInfo Me(string name, string profile, UserSharedBooleanMask mask) =>
         new PlayerInfo { Name = name, CustomProfile = profile, CustomPlayerStatus = mask };
@@ -299,10 +304,6 @@ public static class NetworkManager
         });
     }
 
-    #endregion
-
-    #region 消息
-
     // 发送指令给游戏服务器，失败时重试 retryTimes 次（不在房间中则不重试）
     public static IEnumerator SendToServer(string message, int retryTimes = 0, ErrorDialog sender = null, Action<ResponseEvent> onSucceed = null, float delay = 0f)
     {
@@ -333,5 +334,4 @@ public static class NetworkManager
         yield return Call(cb => client.SendToClient(message, cb), r => Succeeded(r, null, "发送消息"));
     }
 
-    #endregion
 }

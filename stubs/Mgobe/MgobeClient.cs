@@ -8,7 +8,8 @@
 //   GetRoomById(id) -> GetRoomByRoomIdRsp; GetRoomList(type, page) -> RoomListRsp {RoomList: 10 public rooms, Total}.
 //   SendToGameSvr(data) (ack; the game server answers by OnRecvFromGameSvr), SendToClient(msg) (to the room's other players).
 // Events: On + broadcast name without "Bst"; OnDisconnected (pending calls end with code 1). Connect again to reconnect
-// (same player id -> online again). Dispose() closes. Room.GetRoomDetail uses MgobeClient.Default (first client not disposed).
+// (same player id -> online again; the newest login of an id wins, an older client gets Replaced = true and is closed).
+// Dispose() closes. Room.GetRoomDetail uses MgobeClient.Default (the first client not disposed).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,6 +26,8 @@ namespace com.unity.mgobe
         public static MgobeClient Default;
         public readonly string PlayerId;
         public bool Connected { get; private set; }
+        // another client logged in with the same player id; this one was closed
+        public bool Replaced { get; private set; }
 
         public event Action OnDisconnected;
         public event Action<JoinRoomBst> OnJoinRoom;
@@ -165,6 +168,7 @@ namespace com.unity.mgobe
                     lock (pending) pending.Remove((int)m["Id"], out reply);
                     reply?.Invoke((int)m["Code"], d);
                     break;
+                case "Replaced": Replaced = true; break;
                 case nameof(JoinRoomBst): Fire(d.ToObject<JoinRoomBst>(), b => OnJoinRoom?.Invoke(b)); break;
                 case nameof(LeaveRoomBst): Fire(d.ToObject<LeaveRoomBst>(), b => OnLeaveRoom?.Invoke(b)); break;
                 case nameof(RemovePlayerBst): Fire(d.ToObject<RemovePlayerBst>(), b => OnRemovePlayer?.Invoke(b)); break;

@@ -37,7 +37,7 @@ sealed class Conn
 
 sealed class MgobeService : IDisposable
 {
-    const int NotConnected = 5, BadRequest = 4, NoRoom = 10, Full = 11, Forbidden = 12, AlreadyIn = 13, NotIn = 14, OwnerOnly = 15, NoPlayer = 16, LoggedInElsewhere = 6;
+    const int NotConnected = 5, BadRequest = 4, NoRoom = 10, Full = 11, Forbidden = 12, AlreadyIn = 13, NotIn = 14, OwnerOnly = 15, NoPlayer = 16;
     public readonly int Port;
     readonly TcpListener listener;
     readonly object gate = new();
@@ -145,7 +145,13 @@ sealed class MgobeService : IDisposable
         {
             var id = (string)m["PlayerId"];
             if (string.IsNullOrEmpty(id)) return BadRequest;
-            if (online.TryGetValue(id, out var other) && other != c) return LoggedInElsewhere;
+            if (online.TryGetValue(id, out var old) && old != c)
+            {
+                // the newest login wins: the old connection is told and closed without going offline
+                old.PlayerId = null;
+                try { old.Writer.WriteLine("{\"Bst\":\"Replaced\"}"); old.Tcp.Client.Shutdown(SocketShutdown.Send); }
+                catch (Exception) { }
+            }
             c.PlayerId = id;
             online[id] = c;
             SetNetwork(id, 0);
