@@ -15,9 +15,9 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Debug = UnityEngine.Debug;
 
-static class Program
+public static class Program
 {
-    static GameScene scene;
+    public static GameScene scene;
     static readonly ConcurrentQueue<string> lines = new();
     static volatile bool eof;
     static double busyUntil;
@@ -53,7 +53,7 @@ static class Program
 
     static double Now => Time.realtimeSinceStartupAsDouble;
 
-    static void Run(string line)
+    public static void Run(string line)
     {
         if (line.Length == 0 || line.StartsWith('#')) return;
         var sp = line.IndexOf(' ');
