@@ -43,7 +43,7 @@ public static class Program
             if (lines.TryDequeue(out var line))
             {
                 Input.SimulateKeyDown();
-                try { Run(line.Trim()); }
+                try { Run(line.TrimStart().TrimEnd('\r')); }
                 catch (Exception e) { Debug.LogException(e is TargetInvocationException t ? t.InnerException : e); }
             }
             else if (eof && end == double.MaxValue) end = Now + 1;

@@ -32,6 +32,7 @@ namespace com.m3839.sdk
             listener.OnLoginFinished(true, 0, user);
         }
 
-        public static HykbUser getUser() => user;
+        // the signed-in user of this device (another data folder is another device)
+        public static HykbUser getUser() => user?.getUserId() == SystemInfo.deviceUniqueIdentifier ? user : null;
     }
 }

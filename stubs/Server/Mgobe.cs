@@ -45,6 +45,8 @@ sealed class MgobeService : IDisposable
     readonly List<RoomData> rooms = new();
     readonly Dictionary<string, RoomData> roomOf = new();
     readonly List<(Conn, string)> outbox = new();
+    // "<player> <command json>" of each command the game server got
+    public readonly System.Collections.Concurrent.ConcurrentQueue<string> Commands = new();
 
     public static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
@@ -278,6 +280,7 @@ sealed class MgobeService : IDisposable
     void GameServer(Conn c, RoomData room, string me, JObject command)
     {
         var args = command["Args"];
+        Commands.Enqueue(me + " " + command.ToString(Formatting.None));
         switch ((string)command["Command"])
         {
             case "GetCurrentStage":

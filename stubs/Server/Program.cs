@@ -11,6 +11,7 @@ public sealed class StandInServer : IDisposable
 
     public int MgobePort => mgobe.Port;
     public int TcbPort => tcb.Port;
+    public System.Collections.Generic.IEnumerable<string> Commands => mgobe.Commands;
 
     // port 0 = a free port
     public static StandInServer Start(int mgobePort, int tcbPort, string dataFile)

@@ -53,44 +53,50 @@ sealed class TcbService : IDisposable
             HttpListenerContext ctx;
             try { ctx = http.GetContext(); }
             catch (Exception) { return; }
-            var q = ctx.Request.QueryString;
-            object answer = null;
-            try
-            {
-                var body = ctx.Request.HasEntityBody ? JObject.Parse(new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd()) : null;
-                switch (ctx.Request.Url.AbsolutePath)
-                {
-                    case "/GetBan":
-                        answer = data.bans.TryGetValue(q["userId"] ?? "", out var until) && until > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() ? until : 0L;
-                        break;
-                    case "/GetKeyWords":
-                        answer = new { data.wordKey, data.notice };
-                        break;
-                    case "/Report":
-                        File.AppendAllText(reportFile, $"{DateTime.UtcNow:O} {body.ToString(Formatting.None)}\n");
-                        answer = 0;
-                        break;
-                    case "/WordFilter":
-                        var text = (string)body["text"] ?? "";
-                        foreach (var w in data.badWords)
-                            if (w.Length > 0) text = text.Replace(w, new string('*', w.Length), StringComparison.OrdinalIgnoreCase);
-                        answer = text;
-                        break;
-                }
-                ctx.Response.StatusCode = answer == null ? 404 : 200;
-            }
-            catch (Exception)
-            {
-                ctx.Response.StatusCode = 400;
-                answer = null;
-            }
-            if (answer != null)
-            {
-                var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer));
-                ctx.Response.ContentType = "application/json; charset=utf-8";
-                ctx.Response.OutputStream.Write(bytes);
-            }
-            ctx.Response.Close();
+            // a request cut off by Dispose
+            try { Handle(ctx); } catch (Exception) { }
         }
+    }
+
+    void Handle(HttpListenerContext ctx)
+    {
+        var q = ctx.Request.QueryString;
+        object answer = null;
+        try
+        {
+            var body = ctx.Request.HasEntityBody ? JObject.Parse(new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd()) : null;
+            switch (ctx.Request.Url.AbsolutePath)
+            {
+                case "/GetBan":
+                    answer = data.bans.TryGetValue(q["userId"] ?? "", out var until) && until > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() ? until : 0L;
+                    break;
+                case "/GetKeyWords":
+                    answer = new { data.wordKey, data.notice };
+                    break;
+                case "/Report":
+                    File.AppendAllText(reportFile, $"{DateTime.UtcNow:O} {body.ToString(Formatting.None)}\n");
+                    answer = 0;
+                    break;
+                case "/WordFilter":
+                    var text = (string)body["text"] ?? "";
+                    foreach (var w in data.badWords)
+                        if (w.Length > 0) text = text.Replace(w, new string('*', w.Length), StringComparison.OrdinalIgnoreCase);
+                    answer = text;
+                    break;
+            }
+            ctx.Response.StatusCode = answer == null ? 404 : 200;
+        }
+        catch (Exception)
+        {
+            ctx.Response.StatusCode = 400;
+            answer = null;
+        }
+        if (answer != null)
+        {
+            var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer));
+            ctx.Response.ContentType = "application/json; charset=utf-8";
+            ctx.Response.OutputStream.Write(bytes);
+        }
+        ctx.Response.Close();
     }
 }

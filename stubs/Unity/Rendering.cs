@@ -42,8 +42,8 @@ public class RenderTexture : Texture
 {
     public static RenderTexture active;
     public GraphicsFormat graphicsFormat = GraphicsFormat.R8G8B8A8_UNorm;
-    // What the last Camera.Render drew: each line's world positions and colour.
-    public readonly List<(Vector3[] positions, Color color)> renderedLines = new();
+    // What the last Camera.Render drew: each line's world positions, colour, width and material.
+    public readonly List<(Vector3[] positions, Color color, float width, Material material)> renderedLines = new();
     public RenderTexture(int width, int height, int depth) : base(width, height) { }
 }
 
@@ -112,7 +112,7 @@ public class Camera : Behaviour
             else if (r is LineRenderer { positionCount: > 0 } l)
             {
                 var w = Enumerable.Range(0, l.positionCount).Select(l.World).ToArray();
-                rt.renderedLines.Add((w, l.startColor));
+                rt.renderedLines.Add((w, l.startColor, l.startWidth, l.sharedMaterial));
                 foreach (var p in w) rt.Set((int)((p.x - c.x) * u + rt.width / 2f), (int)((p.y - c.y) * u + rt.height / 2f), l.startColor);
             }
     }

@@ -1,0 +1,150 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HykbAuxSDK.listener;
+using IndieStudio.DrawingAndColoring.Logic;
+using LeTai.TrueShadow;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.UI;
+using Xunit;
+
+public class OtherTests
+{
+    [Fact]
+    public void J9_DebugHooks()
+    {
+        using var g = new Game();
+        Assert.Throws<TargetInvocationException>(() => g.Do("gameStateController.TestError"));
+        g.CreateRoom();
+        g.Do("gameStateController.TestPaint");
+        g.Check(g.Until(() => g.Active("paintCanvas")));
+        g.Do("draw 0,0 1,1 2,0");
+        g.Do("gameStateController.TestPaintNew rtPool0");
+        // the canvas and its restored copy
+        var rt = g.Get<RenderTexture>("rtPool0");
+        g.Check(g.Logged("\"p\":\"0,0,0;1,1,0;2,0,0\""));
+        Assert.Equal(2, rt.renderedLines.Count(l => l.positions.SequenceEqual(new Vector3[] { new(0, 0), new(1, 1), new(2, 0) })));
+        g.Do("gameStateController.TestWordFilter 你是笨蛋吗");
+        g.Check(g.Logged("filter res;你是**吗"));
+        g.Do("gameStateController.TestReport me him paint room 举报备注");
+        var f = Path.Combine(g.Data, "reports.log");
+        g.Check(g.Until(() => File.Exists(f) && File.ReadAllText(f).Contains("举报备注")));
+    }
+
+    [Theory]
+    [InlineData(8, "userWindow")]
+    [InlineData(15, "privacyWindow")]
+    [InlineData(13, null)]
+    public void J32_PrivacyBarLinks(int x, string window)
+    {
+        using var g = new Game();
+        g.Do($"click {x},0");
+        Assert.Equal(window == "userWindow", g.Active("userWindow"));
+        Assert.Equal(window == "privacyWindow", g.Active("privacyWindow"));
+    }
+
+    [Theory]
+    [InlineData("0,0", 128, 128)]
+    [InlineData("64,-64", 188, 68)]
+    [InlineData("1000,-1000", 247, 8)]
+    public void J33_ColourPicker(string at, int x, int y)
+    {
+        using var g = new Game();
+        var canvas = g.Get<Canvas>("colorPickerUI.colorPickerCanvas");
+        g.Do("press " + at);
+        Assert.True(canvas.enabled);
+        g.Do("drag " + at);
+        var c = new Color(x / 255f, y / 255f, 0.5f);
+        Assert.Equal(c, GameManager.instance.penColor);
+        Assert.Equal(c, g.Get<Image>("colorPickerUI.colorPicker").color);
+        Assert.Equal(c, g.Get<Image>("colorPickerUI.colorPresenter").color);
+        Assert.Equal(c with { a = 0.5f }, g.Get<TrueShadow>("colorPickerUI.colorPicker").Color);
+        g.Do("release");
+        Assert.False(canvas.enabled);
+    }
+
+    [Theory]
+    [InlineData(10, "房间不存在")]
+    [InlineData(99999, "错误码:99999")]
+    public void J34_ErrorCodes(int code, string message)
+    {
+        using var g = new Game();
+        Assert.Equal("错误码:" + code, ErrorCodeMessages.GetErrorMessage(code));
+        g.Check(g.Logged("更新ErrorCode成功"));
+        Assert.Equal(message, ErrorCodeMessages.GetErrorMessage(code));
+    }
+
+    [Fact]
+    public void J35_FrameRate()
+    {
+        using var g = new Game();
+        g.ToRoomList();
+        Assert.Equal(60, Application.targetFrameRate);
+        g.Check(g.Until(() => OnDemandRendering.renderFrameInterval == 2));
+        g.Do("roomListView.TryCreateRoom");
+        g.Do("roomSettingsView.timeNode.OnRightClicked");
+        Assert.Equal(1, OnDemandRendering.renderFrameInterval);
+        g.Check(g.Until(() => OnDemandRendering.renderFrameInterval == 2));
+        Input.touchCount = 1;
+        Frames.Step();
+        Input.touchCount = 0;
+        Frames.RunFor(0.45f);
+        Assert.Equal(1, OnDemandRendering.renderFrameInterval);
+        Frames.RunFor(0.1f);
+        Assert.Equal(2, OnDemandRendering.renderFrameInterval);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void J36_SettingsAsset(bool dev)
+    {
+        Frames.Reset();
+        var s = Resources.Load<DrawGameSettings>("game_settings");
+        Assert.Equal("127.0.0.1:5701", s.mgobeURL);
+        JsonUtility.FromJsonOverwrite($"{{\"devServer\":{(dev ? "true" : "false")}}}", s);
+        foreach (var n in new[] { "MgobeAPPID", "MgobeKey", "MgobeURL", "TcbURL" })
+            Assert.Equal(typeof(DrawGameSettings).GetField((dev ? "dev" : "hykb") + n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s),
+                typeof(DrawGameSettings).GetProperty(char.ToLower(n[0]) + n[1..]).GetValue(s));
+    }
+
+    [Fact]
+    public void J37_UmengLifecycle()
+    {
+        using var g = new Game();
+        foreach (var (line, call) in new[] { ("pause", "onPause"), ("resume", "onResume"), ("quit", "onKillProcess") })
+        {
+            g.Do(line);
+            Assert.True(g.Seen("[Umeng] " + call), call);
+        }
+        // Unity attaches a MonoBehaviour through the file of its name
+        foreach (var t in typeof(Main).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(MonoBehaviour))))
+            Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "../../../../src", t.Name + ".cs")), t.Name);
+    }
+
+    [Fact]
+    public void J38_HykbDemoScene()
+    {
+        using var g = new Game();
+        Frames.Reset();
+        g.Scene = Program.scene = GameScene.BuildHykb();
+        Frames.Step();
+        var ui = g.Get<GameObject>("activationObj");
+        Assert.False(ui.activeSelf);
+        g.Do("main.OnInitClick");
+        g.Do("main.OnInitClick");
+        Assert.Single(g.Log, l => l.Contains("[Toast] 初始化成功"));
+        g.Do("main.OnActivationClick");
+        g.Do("main.OnGiftClick");
+        Assert.True(g.Seen("[Toast] 激活码无效") && g.Seen("[Toast] 本设备没有可领取的礼包"));
+        object L(string n) => Activator.CreateInstance(typeof(Main).GetNestedType(n, BindingFlags.NonPublic), new object[] { g.Get<Main>("main") });
+        ((HykbAuxActivationCheckListener)L("AuxActivationCheckListener")).OnActivationCheck(true);
+        Assert.False(ui.activeSelf);
+        g.Do("main.OnCustomActivationClick");
+        Assert.True(ui.activeSelf && g.Get<ActivationUI>("activationObj").enabled);
+        ((HykbAuxInitListener)L("AuxInitListener")).OnInitFinished(2001, "");
+        Assert.True(Application.quitRequested);
+    }
+}
