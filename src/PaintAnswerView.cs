@@ -7,38 +7,20 @@ using UnityEngine;
 using UnityEngine.UI;
 
 // 回答阶段：显示上一名玩家的画作，输入并提交答案（到时自动提交已输入的内容）
-public class PaintAnswerView : FadeableView
+public class PaintAnswerView : CountdownSubmitView
 {
     public PaintView paintView;
-    public UserWaitingView waitingView;
-    public ErrorDialog errorDialog;
     public RawImage paintImage;
     public RenderTexture paintRT;
     public TextMeshProUGUI infoText;
-    public TextMeshProUGUI timerText;
-    public Image circle;
     public TMP_InputField inputField;
-    public Button submitButton;
-
-    private DateTime createTime;
-    private float totalDuration;
-    private int currentRound;
-    private bool submitted;
-    private bool timeOut;
 
     public IEnumerator Show(int round, string prevPlayerID, string dict, string[] paintJsons,
         DateTime startUTC, float seconds, GameStateJson.eConfirmState confirmState)
     {
-        currentRound = round;
-        createTime = startUTC;
-        totalDuration = seconds;
-        submitted = false;
-        timeOut = false;
         inputField.text = string.Empty;
-        submitButton.interactable = true;
-        waitingView.Hide();
+        StartCountdown(startUTC, seconds, round);
         infoText.text = $"<size=36>第{round}轮 词库 [ {dict} ]</size><br>{UserInfo.GetPlayerName(prevPlayerID)} 画的是什么？";
-        UpdateTimer(true);
 
         paintImage.texture = paintRT;
         if (confirmState == GameStateJson.eConfirmState.NoValue)
@@ -76,31 +58,10 @@ public class PaintAnswerView : FadeableView
         }
     }
 
-    private void Update()
+    protected override void OnTimeOut()
     {
-        if (UpdateTimer(false) <= 0 && !timeOut)
-        {
-            timeOut = true;
-            submitButton.interactable = false;
-            if (!submitted)
-            {
-                Debug.Log("回答时间到，自动提交答案");
-                StartCoroutine(Submit(inputField.text.Trim()));
-            }
-        }
-    }
-
-    private float UpdateTimer(bool forceUpdate)
-    {
-        var elapsedSeconds = (float)(NetworkManager.GetCurrentServerUTC() - createTime).TotalSeconds;
-        var offset = totalDuration - Mathf.Clamp(elapsedSeconds, 0, totalDuration);
-        var str = Mathf.RoundToInt(offset).ToString();
-        circle.fillAmount = totalDuration > 0 ? offset / totalDuration : 0;
-        if (forceUpdate || timerText.text != str)
-        {
-            timerText.text = str;
-        }
-        return offset;
+        Debug.Log("回答时间到，自动提交答案");
+        StartCoroutine(Submit(inputField.text.Trim()));
     }
 
     public void OnSubmitClicked()
@@ -125,20 +86,6 @@ public class PaintAnswerView : FadeableView
         yield return NetworkManager.SendToServer(NetworkCommand.PlayerSubmitAnswer.Get(answer), 3, errorDialog, _ => succeed = true);
         if (round != currentRound) yield break;
 
-        if (!succeed)
-        {
-            SimpleAlertView.Show(2, "答案提交失败，请重试");
-            submitted = false;
-            submitButton.interactable = !timeOut;
-            yield break;
-        }
-
-        if (NetworkManager.TryGetMyPlayerInfo(out var selfPlayerInfo))
-        {
-            var mask = (UserSharedBooleanMask)selfPlayerInfo.CustomPlayerStatus;
-            mask[UserSharedBooleanType.AnswerSubmitted] = true;
-            StartCoroutine(NetworkManager.ChangePlayerProperties(mask, true));
-        }
-        waitingView.Show(UserSharedBooleanType.AnswerSubmitted);
+        FinishSubmit(succeed, UserSharedBooleanType.AnswerSubmitted, "答案提交失败，请重试");
     }
 }

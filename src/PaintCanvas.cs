@@ -4,26 +4,12 @@ using System.Collections.Generic;
 using TMPro;
 using Unity.Collections;
 using UnityEngine;
-using UnityEngine.UI;
 
 // 作画画布：题目、倒计时、提交画作（手动提交或到时自动提交）
-public class PaintCanvas : FadeableView
+public class PaintCanvas : CountdownSubmitView
 {
     public PaintView paintView;
-    public UserWaitingView waitingView;
-    public ErrorDialog errorDialog;
     public TextMeshProUGUI questionText;
-    public TextMeshProUGUI timerText;
-    public Image circle;
-    public Button submitButton;
-
-    private DateTime createTime;
-    private float totalDuration;
-    private int currentRound;
-    // 已提交或正在提交
-    private bool submitted;
-    // 时间已到（只自动提交一次）
-    private bool timeOut;
 
     private void OnDisable()
     {
@@ -33,41 +19,13 @@ public class PaintCanvas : FadeableView
     public void SetTime(string question, DateTime startUTC, float seconds, int round)
     {
         questionText.text = question;
-        createTime = startUTC;
-        totalDuration = seconds;
-        currentRound = round;
-        submitted = false;
-        timeOut = false;
-        submitButton.interactable = true;
-        waitingView.Hide();
-        UpdateTimer(true);
+        StartCountdown(startUTC, seconds, round);
     }
 
-    private void Update()
+    protected override void OnTimeOut()
     {
-        if (UpdateTimer(false) <= 0 && !timeOut)
-        {
-            timeOut = true;
-            submitButton.interactable = false;
-            if (!submitted)
-            {
-                Debug.Log("作画时间到，自动提交画作");
-                StartCoroutine(Submit());
-            }
-        }
-    }
-
-    private float UpdateTimer(bool forceUpdate)
-    {
-        var elapsedSeconds = (float)(NetworkManager.GetCurrentServerUTC() - createTime).TotalSeconds;
-        var offset = totalDuration - Mathf.Clamp(elapsedSeconds, 0, totalDuration);
-        var str = Mathf.RoundToInt(offset).ToString();
-        circle.fillAmount = totalDuration > 0 ? offset / totalDuration : 0;
-        if (forceUpdate || timerText.text != str)
-        {
-            timerText.text = str;
-        }
-        return offset;
+        Debug.Log("作画时间到，自动提交画作");
+        StartCoroutine(Submit());
     }
 
     public void OnSubmitClicked()
@@ -111,20 +69,6 @@ public class PaintCanvas : FadeableView
         // 已进入下一轮，不再处理
         if (round != currentRound) yield break;
 
-        if (!succeed)
-        {
-            SimpleAlertView.Show(2, "画作提交失败，请重试");
-            submitted = false;
-            submitButton.interactable = !timeOut;
-            yield break;
-        }
-
-        if (NetworkManager.TryGetMyPlayerInfo(out var selfPlayerInfo))
-        {
-            var mask = (UserSharedBooleanMask)selfPlayerInfo.CustomPlayerStatus;
-            mask[UserSharedBooleanType.PaintSubmitted] = true;
-            StartCoroutine(NetworkManager.ChangePlayerProperties(mask, true));
-        }
-        waitingView.Show(UserSharedBooleanType.PaintSubmitted);
+        FinishSubmit(succeed, UserSharedBooleanType.PaintSubmitted, "画作提交失败，请重试");
     }
 }
