@@ -88,7 +88,7 @@ public class GameScene
     // Wires every view and widget, then activates the scene's roots as Unity loads a scene.
     GameScene Load()
     {
-        foreach (var c in single.Values.ToList()) if (c.GetType().Assembly == typeof(FadeableView).Assembly) Wire(c);
+        foreach (var c in single.Values) if (c.GetType().Assembly == typeof(FadeableView).Assembly) Wire(c);
         foreach (var (go, active) in roots) go.SetActive(active);
         return this;
     }
@@ -252,6 +252,6 @@ public class GameScene
                 .Replace("@prev", J(i < 0 ? null : seen[(i + seen.Count - 1) % seen.Count]))
                 .Replace("@other", J(seen.FirstOrDefault(x => x != me) ?? me))
                 .Replace("@ids", J(seen))
-                .Replace("@cups", J(seen.Select((x, k) => (x, k)).ToDictionary(p => p.x, p => seen.Count - p.k))));
+                .Replace("@cups", J(seen.ToDictionary(x => x, x => seen.Count - seen.IndexOf(x)))));
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -61,14 +62,27 @@ public abstract class CountdownSubmitView : FadeableView
         return offset;
     }
 
-    protected void FinishSubmit(bool succeed, UserSharedBooleanType flag, string failText)
+    // 依次发送指令（画作分块），全部成功后设置标记并等待其他玩家
+    protected IEnumerator Submit(string[] commands, UserSharedBooleanType flag, string failText)
     {
+        submitted = true;
+        submitButton.interactable = false;
+        var round = currentRound;
+        var succeed = true;
+        for (var i = 0; i < commands.Length && succeed; i++)
+        {
+            succeed = false;
+            yield return NetworkManager.SendToServer(commands[i], 3, errorDialog, _ => succeed = true);
+        }
+        // 已进入下一轮，不再处理
+        if (round != currentRound) yield break;
+
         if (!succeed)
         {
             SimpleAlertView.Show(2, failText);
             submitted = false;
             submitButton.interactable = !timeOut;
-            return;
+            yield break;
         }
 
         if (NetworkManager.TryGetMyPlayerInfo(out var selfPlayerInfo))

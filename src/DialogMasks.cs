@@ -5,14 +5,10 @@ public class DialogMasks : MonoBehaviour
 {
     private int count;
 
-    public void RequireMask() => Change(1);
+    // window：请求遮罩的窗口（可省略）
+    public void RequireMask(Transform window = null) => Change(1);
 
-    public void ReleaseMask() => Change(-1);
-
-    // 由某个窗口请求的遮罩
-    public void RequireMask(Transform window) => Change(1);
-
-    public void ReleaseMask(Transform window) => Change(-1);
+    public void ReleaseMask(Transform window = null) => Change(-1);
 
     private void Change(int delta)
     {

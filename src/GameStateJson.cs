@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using com.unity.mgobe;
 using Newtonsoft.Json;
 
-/// <summary>
-/// 游戏服务器下发的状态
-/// </summary>
+// 游戏服务器下发的状态
 public class GameStateJson
 {
     public enum GameState
@@ -83,15 +81,5 @@ public class GameStateJson
     [JsonIgnore]
     public DateTime CurrentServerTime => new DateTime(CurrentServerUTC * PlayerState.ONE_MS_IN_TICKS + Constants.TickFrom1970, DateTimeKind.Utc);
 
-    public PlayerInfo GetPrevPlayer()
-    {
-        if (PrevPlayerID != null && NetworkManager.TryGetCurrentRoom(out var room))
-        {
-            foreach (var player in room.RoomInfo.PlayerList)
-            {
-                if (player.Id == PrevPlayerID) return player;
-            }
-        }
-        return null;
-    }
+    public PlayerInfo GetPrevPlayer() => UserInfo.FindPlayer(PrevPlayerID);
 }

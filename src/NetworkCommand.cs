@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-/// <summary>
-/// 发给游戏服务器的指令
-/// </summary>
+// 发给游戏服务器的指令
 public static class NetworkCommand
 {
     static string Make(string command, object args = null)

@@ -78,14 +78,7 @@ public class PaintAnswerView : CountdownSubmitView
 
     private IEnumerator Submit(string answer)
     {
-        submitted = true;
-        submitButton.interactable = false;
-        var round = currentRound;
-        var succeed = false;
-        Debug.Log($"提交第{round}轮的答案：{answer}");
-        yield return NetworkManager.SendToServer(NetworkCommand.PlayerSubmitAnswer.Get(answer), 3, errorDialog, _ => succeed = true);
-        if (round != currentRound) yield break;
-
-        FinishSubmit(succeed, UserSharedBooleanType.AnswerSubmitted, "答案提交失败，请重试");
+        Debug.Log($"提交第{currentRound}轮的答案：{answer}");
+        return Submit(new[] { NetworkCommand.PlayerSubmitAnswer.Get(answer) }, UserSharedBooleanType.AnswerSubmitted, "答案提交失败，请重试");
     }
 }

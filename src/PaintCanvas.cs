@@ -41,10 +41,6 @@ public class PaintCanvas : CountdownSubmitView
 
     private IEnumerator Submit()
     {
-        submitted = true;
-        submitButton.interactable = false;
-        var round = currentRound;
-
         var buffer = new List<PaintData>();
         paintView.CurrentPaintToData(buffer, Allocator.Persistent);
         // 空画布也要提交一块空画作
@@ -52,23 +48,13 @@ public class PaintCanvas : CountdownSubmitView
         {
             buffer.Add(default);
         }
-        var chunks = new string[buffer.Count];
+        var commands = new string[buffer.Count];
         for (var i = 0; i < buffer.Count; i++)
         {
-            chunks[i] = buffer[i].ToJson();
+            commands[i] = NetworkCommand.PlayerSubmitPaint.Get(i, buffer.Count, buffer[i].ToJson());
             buffer[i].Dispose();
         }
-        Debug.Log($"提交第{round}轮的画作，共{chunks.Length}块");
-
-        var succeed = true;
-        for (var i = 0; i < chunks.Length && succeed; i++)
-        {
-            succeed = false;
-            yield return NetworkManager.SendToServer(NetworkCommand.PlayerSubmitPaint.Get(i, chunks.Length, chunks[i]), 3, errorDialog, _ => succeed = true);
-        }
-        // 已进入下一轮，不再处理
-        if (round != currentRound) yield break;
-
-        FinishSubmit(succeed, UserSharedBooleanType.PaintSubmitted, "画作提交失败，请重试");
+        Debug.Log($"提交第{currentRound}轮的画作，共{commands.Length}块");
+        return Submit(commands, UserSharedBooleanType.PaintSubmitted, "画作提交失败，请重试");
     }
 }

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using UnityEngine;
 
-// 与TCB后端通信：封禁查询、词库与公告、举报、敏感词过滤。失败时回调 -1 或 null
+// 与TCB后端通信：封禁查询、词库与公告、举报（敏感词过滤由WordFilter经Call请求）。失败时回调 -1 或 null
 public static class TcbUtil
 {
     public class KeyWordsInfo
@@ -19,7 +19,7 @@ public static class TcbUtil
     static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 
     // 在线程池请求，每帧检查一次任务状态
-    static IEnumerator Call<T>(string path, object body, Action<T> callback, T fallback)
+    internal static IEnumerator Call<T>(string path, object body, Action<T> callback, T fallback)
     {
         var url = DrawGameSettings.Setting.tcbURL.TrimEnd('/') + path;
         var task = Task.Run(async () =>
@@ -46,23 +46,12 @@ public static class TcbUtil
     }
 
     // 解封时间（Unix毫秒），0为未封禁
-    public static IEnumerator GetBan(string userId, Action<long> callback)
-    {
-        yield return Call("/GetBan?userId=" + Uri.EscapeDataString(userId), null, callback, -1L);
-    }
+    public static IEnumerator GetBan(string userId, Action<long> callback) =>
+        Call("/GetBan?userId=" + Uri.EscapeDataString(userId), null, callback, -1L);
 
-    public static IEnumerator GetKeyWords(string name, Action<KeyWordsInfo> callback)
-    {
-        yield return Call("/GetKeyWords?name=" + Uri.EscapeDataString(name), null, callback, null);
-    }
+    public static IEnumerator GetKeyWords(string name, Action<KeyWordsInfo> callback) =>
+        Call("/GetKeyWords?name=" + Uri.EscapeDataString(name), null, callback, null);
 
-    public static IEnumerator Report(string playerId, string targetPlayerId, string paint, string roomId, string note)
-    {
-        yield return Call<object>("/Report", new { playerId, targetPlayerId, paint, roomId, note }, null, null);
-    }
-
-    public static IEnumerator FilterWords(string text, Action<string> callback)
-    {
-        yield return Call("/WordFilter", new { text }, callback, null);
-    }
+    public static IEnumerator Report(string playerId, string targetPlayerId, string paint, string roomId, string note) =>
+        Call<object>("/Report", new { playerId, targetPlayerId, paint, roomId, note }, null, null);
 }

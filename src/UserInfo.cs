@@ -44,7 +44,8 @@ public static class UserInfo
         return JsonConvert.SerializeObject(new UserProperties { userIconSeed = seed, hykbID = withHYKBID ? hykbID : null });
     }
 
-    private static PlayerInfo FindPlayer(string playerId)
+    // 当前房间中的玩家，找不到为 null
+    public static PlayerInfo FindPlayer(string playerId)
     {
         if (playerId != null && NetworkManager.TryGetCurrentRoom(out var room))
         {

@@ -24,15 +24,11 @@ namespace IndieStudio.DrawingAndColoring.Logic
 
         public void CleanCurrentShapeScreen()
         {
-            foreach (var line in drawingRoot.GetComponentsInChildren<LineRenderer>())
-            {
-                line.gameObject.SetActive(false);
-                Destroy(line.gameObject);
-            }
+            foreach (var line in drawingRoot.GetComponentsInChildren<LineRenderer>()) Destroy(line.gameObject);
         }
 
         // 宿主输入的一笔
-        public LineRenderer DrawStroke(Vector3[] points)
+        public void DrawStroke(Vector3[] points)
         {
             var go = new GameObject("Line");
             go.transform.SetParent(drawingRoot, false);
@@ -42,7 +38,6 @@ namespace IndieStudio.DrawingAndColoring.Logic
             line.startColor = line.endColor = penColor;
             line.positionCount = points.Length;
             line.SetPositions(points);
-            return line;
         }
     }
 }

@@ -24,8 +24,6 @@ namespace com.unity.mgobe
     public sealed class MgobeClient : IDisposable
     {
         public static MgobeClient Default;
-        public readonly string PlayerId;
-        public bool Connected { get; private set; }
         // another client logged in with the same player id; this one was closed
         public bool Replaced { get; private set; }
 
@@ -39,21 +37,21 @@ namespace com.unity.mgobe
         public event Action<RecvFromGameSvrBst> OnRecvFromGameSvr;
         public event Action<RecvFromClientBst> OnRecvFromClient;
 
-        readonly string host;
+        readonly string host, playerId;
         readonly int port;
         readonly SynchronizationContext context = SynchronizationContext.Current;
         readonly Dictionary<int, Action<int, JToken>> pending = new();
         TcpClient tcp;
         StreamWriter writer;
         int lastId;
-        bool disposed;
+        bool connected, disposed;
 
         public MgobeClient(string url, string playerId)
         {
             var colon = url.LastIndexOf(':');
             host = url[..colon];
             port = int.Parse(url[(colon + 1)..]);
-            PlayerId = playerId;
+            this.playerId = playerId;
             Default ??= this;
         }
 
@@ -74,9 +72,9 @@ namespace com.unity.mgobe
                     writer = new StreamWriter(t.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
                 }
                 new Thread(() => Read(t)) { IsBackground = true }.Start();
-                Send("Login", new { PlayerId }, (code, data) =>
+                Send("Login", new { PlayerId = playerId }, (code, data) =>
                 {
-                    if (code == 0) Connected = true;
+                    if (code == 0) connected = true;
                     else t.Close();
                     Post(() => cb(new ResponseEvent { Code = code, Data = code == 0 ? data.ToObject<long>() : null }));
                 });
@@ -101,7 +99,7 @@ namespace com.unity.mgobe
         public void Dispose()
         {
             disposed = true;
-            Connected = false;
+            connected = false;
             lock (pending) tcp?.Close();
             if (Default == this) Default = null;
         }
@@ -149,8 +147,8 @@ namespace com.unity.mgobe
                 if (tcp != t) return;
                 tcp = null;
                 writer = null;
-                wasConnected = Connected;
-                Connected = false;
+                wasConnected = connected;
+                connected = false;
                 failed = new(pending.Values);
                 pending.Clear();
             }
@@ -169,18 +167,16 @@ namespace com.unity.mgobe
                     reply?.Invoke((int)m["Code"], d);
                     break;
                 case "Replaced": Replaced = true; break;
-                case nameof(JoinRoomBst): Fire(d.ToObject<JoinRoomBst>(), b => OnJoinRoom?.Invoke(b)); break;
-                case nameof(LeaveRoomBst): Fire(d.ToObject<LeaveRoomBst>(), b => OnLeaveRoom?.Invoke(b)); break;
-                case nameof(RemovePlayerBst): Fire(d.ToObject<RemovePlayerBst>(), b => OnRemovePlayer?.Invoke(b)); break;
-                case nameof(ChangeRoomBst): Fire(d.ToObject<ChangeRoomBst>(), b => OnChangeRoom?.Invoke(b)); break;
-                case nameof(ChangeCustomPlayerStatusBst): Fire(d.ToObject<ChangeCustomPlayerStatusBst>(), b => OnChangeCustomPlayerStatus?.Invoke(b)); break;
-                case nameof(ChangePlayerNetworkStateBst): Fire(d.ToObject<ChangePlayerNetworkStateBst>(), b => OnChangePlayerNetworkState?.Invoke(b)); break;
-                case nameof(RecvFromGameSvrBst): Fire(d.ToObject<RecvFromGameSvrBst>(), b => OnRecvFromGameSvr?.Invoke(b)); break;
-                case nameof(RecvFromClientBst): Fire(d.ToObject<RecvFromClientBst>(), b => OnRecvFromClient?.Invoke(b)); break;
+                case nameof(JoinRoomBst): Post(() => OnJoinRoom?.Invoke(d.ToObject<JoinRoomBst>())); break;
+                case nameof(LeaveRoomBst): Post(() => OnLeaveRoom?.Invoke(d.ToObject<LeaveRoomBst>())); break;
+                case nameof(RemovePlayerBst): Post(() => OnRemovePlayer?.Invoke(d.ToObject<RemovePlayerBst>())); break;
+                case nameof(ChangeRoomBst): Post(() => OnChangeRoom?.Invoke(d.ToObject<ChangeRoomBst>())); break;
+                case nameof(ChangeCustomPlayerStatusBst): Post(() => OnChangeCustomPlayerStatus?.Invoke(d.ToObject<ChangeCustomPlayerStatusBst>())); break;
+                case nameof(ChangePlayerNetworkStateBst): Post(() => OnChangePlayerNetworkState?.Invoke(d.ToObject<ChangePlayerNetworkStateBst>())); break;
+                case nameof(RecvFromGameSvrBst): Post(() => OnRecvFromGameSvr?.Invoke(d.ToObject<RecvFromGameSvrBst>())); break;
+                case nameof(RecvFromClientBst): Post(() => OnRecvFromClient?.Invoke(d.ToObject<RecvFromClientBst>())); break;
             }
         }
-
-        void Fire<T>(T bst, Action<T> raise) => Post(() => raise(bst));
 
         void Post(Action a)
         {

@@ -41,10 +41,10 @@ namespace com.unity.mgobe
     public class LeaveRoomBst { public string LeavePlayerId; public RoomInfo RoomInfo; }
     public class RemovePlayerBst { public string RemovePlayerId; public RoomInfo RoomInfo; }
     public class ChangeRoomBst { public RoomInfo RoomInfo; }
-    public class ChangeCustomPlayerStatusBst { public string ChangePlayerId; public ulong CustomPlayerStatus; public RoomInfo RoomInfo; }
+    public class ChangeCustomPlayerStatusBst { public ulong CustomPlayerStatus; public RoomInfo RoomInfo; }
     public class ChangePlayerNetworkStateBst { public string ChangePlayerId; public NetworkState NetworkState; public RoomInfo RoomInfo; }
     public class RecvFromGameSvrBst { public string RoomId; public string Data; }
-    public class RecvFromClientBst { public string SendPlayerId; public string Msg; public string RoomId; }
+    public class RecvFromClientBst { public string SendPlayerId; public string Msg; }
 
     public class Room
     {

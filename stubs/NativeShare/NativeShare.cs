@@ -7,7 +7,6 @@ public class NativeShare
 {
     public enum ShareResult
     {
-        Unknown,
         Shared,
         NotShared,
     }

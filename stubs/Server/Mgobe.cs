@@ -228,11 +228,11 @@ sealed class MgobeService : IDisposable
             case "ChangeCustomPlayerStatus":
                 var status = (ulong)m["Status"];
                 room.PlayerList.First(p => p.Id == me).CustomPlayerStatus = status;
-                Bst(room, "ChangeCustomPlayerStatusBst", new { ChangePlayerId = me, CustomPlayerStatus = status, RoomInfo = room });
+                Bst(room, "ChangeCustomPlayerStatusBst", new { CustomPlayerStatus = status, RoomInfo = room });
                 data = room;
                 return 0;
             case "SendToClient":
-                Bst(room, "RecvFromClientBst", new { SendPlayerId = me, Msg = (string)m["Msg"], RoomId = room.Id }, me);
+                Bst(room, "RecvFromClientBst", new { SendPlayerId = me, Msg = (string)m["Msg"] }, me);
                 return 0;
             case "SendToGameSvr":
                 GameServer(c, room, me, JObject.Parse((string)m["Data"]));

@@ -48,7 +48,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => (Transform)comps[0];
-    public GameObject gameObject => this;
     public bool activeSelf => self;
     public bool activeInHierarchy => self && !dead && (transform.p is null || transform.p.gameObject.activeInHierarchy);
     public void SetActive(bool value) { if (self != value) { self = value; Refresh(); } }
@@ -104,22 +103,18 @@ public class Component : Object
     public Transform transform => gameObject.transform;
     public override string name { get => gameObject.name; set => gameObject.name = value; }
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(false, results);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
 }
 
-// Positions follow the parents' offsets and scales; rotations are kept but not applied.
+// Positions follow the parents' offsets and scales; there are no rotations.
 public class Transform : Component
 {
     internal Transform p;
     internal readonly List<Transform> kids = new();
     public Vector3 localPosition, localScale = Vector3.one;
-    public Quaternion localRotation;
-    public Transform parent { get => p; set => SetParent(value); }
     public int childCount => kids.Count;
     public Transform GetChild(int index) => kids[index];
     public void SetAsLastSibling() { p?.kids.Remove(this); p?.kids.Add(this); }
@@ -183,26 +178,19 @@ public class MonoBehaviour : Behaviour
         Debug.LogError($"Coroutine couldn't be started: '{name}' is inactive");
         return null;
     }
-    public void StopCoroutine(Coroutine routine) { if (routine?.owner == this) routine.Stop(); }
-    public void StopCoroutine(IEnumerator routine) => Stop(c => c.root == routine);
-    public void StopAllCoroutines() => Stop(c => true);
-    void Stop(Func<Coroutine, bool> which) { foreach (var c in Coroutine.running.ToArray()) if (c.owner == this && which(c)) c.Stop(); }
+    public void StopAllCoroutines() { foreach (var c in Coroutine.running.ToArray()) if (c.owner == this) c.Stop(); }
 }
 
 public class ScriptableObject : Object
 {
-    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
     public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
 }
 
-public class YieldInstruction { }
-
 // A stack of nested IEnumerators: a yielded one runs at once, the outer goes on in the frame it ends.
-public sealed class Coroutine : YieldInstruction
+public sealed class Coroutine
 {
     internal static readonly List<Coroutine> running = new();
     internal MonoBehaviour owner;
-    internal IEnumerator root;
     readonly Stack<IEnumerator> stack = new();
     bool done, waiting;
     int frame;
@@ -210,7 +198,7 @@ public sealed class Coroutine : YieldInstruction
 
     internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
     {
-        var c = new Coroutine { owner = owner, root = routine };
+        var c = new Coroutine { owner = owner };
         c.stack.Push(routine);
         running.Add(c);
         c.Run(); // to the first yield at once
@@ -252,29 +240,13 @@ public sealed class Coroutine : YieldInstruction
     internal static void Tick() { foreach (var c in running.ToArray()) if (!c.done && !c.waiting && c.frame != Time.frameCount) c.Run(); running.RemoveAll(c => c.done); }
 }
 
-public abstract class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public virtual void Reset() { }
-}
-
-public class WaitForSecondsRealtime : CustomYieldInstruction
+// The wait starts when the coroutine first yields it.
+public sealed class WaitForSecondsRealtime(float time) : IEnumerator
 {
     double end = -1;
-    public float waitTime;
-    public WaitForSecondsRealtime(float time) => waitTime = time;
-    // The wait starts when the coroutine first yields it.
-    public override bool keepWaiting => Time.t < (end < 0 ? end = Time.t + waitTime : end);
-}
-
-// There is no time scale here, so game time and real time are one clock.
-public sealed class WaitForSeconds : WaitForSecondsRealtime { public WaitForSeconds(float seconds) : base(seconds) { } }
-
-public sealed class WaitUntil(Func<bool> predicate) : CustomYieldInstruction
-{
-    public override bool keepWaiting => !predicate();
+    public bool MoveNext() => Time.t < (end < 0 ? end = Time.t + time : end);
+    public object Current => null;
+    public void Reset() { }
 }
 
 // Every clock is the stepped frame clock.
@@ -282,13 +254,9 @@ public static class Time
 {
     internal static double t;
     internal static float dt;
-    public static int frameCount { get; internal set; }
-    public static float deltaTime => dt;
+    internal static int frameCount;
     public static float unscaledDeltaTime => dt;
-    public static float time => (float)t;
-    public static float timeSinceLevelLoad => (float)t;
     public static double timeSinceLevelLoadAsDouble => t;
-    public static float realtimeSinceStartup => (float)t;
     public static double realtimeSinceStartupAsDouble => t;
 }
 
@@ -310,8 +278,9 @@ public static class Frames
 
     internal static void Own() { if (SynchronizationContext.Current != ctx) SynchronizationContext.SetSynchronizationContext(ctx); }
 
-    public static void Step(float dt = 1 / 60f)
+    public static void Step()
     {
+        const float dt = 1 / 60f;
         Own();
         Time.frameCount++;
         Time.dt = dt;
@@ -329,27 +298,21 @@ public static class Frames
         foreach (var b in bs) if (b.live && b.started) b.Send("Update");
         Coroutine.Tick();
         DG.Tweening.DOTween.Tick(dt);
-        foreach (var b in bs) if (b.live && b.started) b.Send("LateUpdate");
         if (!RealTime) return;
         var now = clock.Elapsed.TotalSeconds;
         due = Math.Max(due + dt, now);
         Thread.Sleep(TimeSpan.FromSeconds(due - now));
     }
 
-    // Steps until cond holds or maxSeconds of game time (or ~20 s of real time) pass; returns cond().
-    public static bool RunUntil(Func<bool> cond, float maxSeconds = 30) => Run(cond, maxSeconds, 20);
-    public static void RunFor(float seconds) => Run(() => false, seconds, double.MaxValue);
-    static bool Run(Func<bool> cond, float seconds, double realLimit)
+    // Steps through the given game seconds.
+    public static void RunFor(float seconds)
     {
-        var real = Stopwatch.StartNew();
         var end = Time.t + seconds - 1e-4;
-        for (int i = 1; !cond(); i++)
+        for (int i = 1; Time.t < end; i++)
         {
-            if (Time.t >= end || real.Elapsed.TotalSeconds > realLimit) return cond();
             Step();
             if (i % 4 == 0) Thread.Sleep(1); // lets network replies arrive
         }
-        return true;
     }
 
     // E.g. OnApplicationFocus(bool), OnApplicationPause(bool), OnApplicationQuit() to every enabled behaviour.

@@ -4,15 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-
-    public class UnityEvent
-    {
-        UnityAction calls;
-        public void AddListener(UnityAction call) => calls += call;
-        public void Invoke() => calls?.Invoke();
-    }
 
     public class UnityEvent<T0>
     {
@@ -37,14 +29,8 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
     }
 
-    // Like Unity: current is the first enabled EventSystem, null while none is.
-    public class EventSystem : MonoBehaviour
-    {
-        static readonly List<EventSystem> systems = new();
-        public static EventSystem current => systems.Count > 0 ? systems[0] : null;
-        void OnEnable() => systems.Add(this);
-        void OnDisable() => systems.Remove(this);
-    }
+    // Only PointerEventData's constructor names it.
+    public class EventSystem { }
 }
 
 namespace UnityEngine.Pool
@@ -60,7 +46,8 @@ namespace UnityEngine.Pool
 
 namespace UnityEngine.Serialization
 {
-    public sealed class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
+    // Only the namespace is used (GameStateController's using).
+    public sealed class FormerlySerializedAsAttribute : Attribute { }
 }
 
 namespace UnityEngine.Rendering
@@ -70,8 +57,8 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 4, R8G8B8A8_SRGB = 8 }
-    public enum TextureCreationFlags { None = 0, MipChain = 1 }
+    public enum GraphicsFormat { R8G8B8A8_UNorm }
+    public enum TextureCreationFlags { None }
 }
 
 namespace UnityEngine.Android
@@ -84,7 +71,7 @@ namespace UnityEngine.Android
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp, Persistent }
 
     public struct NativeArray<T> : IDisposable where T : struct
     {

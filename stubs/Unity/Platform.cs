@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
@@ -50,11 +49,8 @@ public static class PlayerPrefs
         ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(FilePath))
         : new();
     public static int GetInt(string key, int defaultValue = 0) => P.TryGetValue(key, out var v) && v is long n ? (int)n : defaultValue;
-    public static string GetString(string key, string defaultValue = "") => P.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-    public static bool HasKey(string key) => P.ContainsKey(key);
     public static void SetInt(string key, int value) => Set(key, (long)value);
     public static void SetString(string key, string value) => Set(key, value);
-    public static void DeleteKey(string key) { P.Remove(key); Save(); }
     static void Set(string key, object value) { P[key] = value; Save(); }
     public static void Save() { Directory.CreateDirectory(Application.persistentDataPath); File.WriteAllText(FilePath, JsonConvert.SerializeObject(P)); }
 }
@@ -82,7 +78,7 @@ public static class GUIUtility
     public static string systemCopyBuffer { get => buffer ?? ""; set => buffer = value; }
 }
 
-public enum KeyCode { None, Return, Escape, Space, LeftShift, LeftControl, LeftAlt }
+public enum KeyCode { LeftAlt }
 
 public static class Input
 {
@@ -122,13 +118,9 @@ public static class Resources
     }
 }
 
-public class TextAsset : Object
+public class TextAsset(byte[] bytes) : Object
 {
-    public TextAsset(string text) => bytes = Encoding.UTF8.GetBytes(text);
-    public TextAsset(byte[] bytes) => this.bytes = bytes;
-    public byte[] bytes { get; }
-    public string text => Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF');
-    public override string ToString() => text;
+    public byte[] bytes { get; } = bytes;
 }
 
 public static class JsonUtility
@@ -167,11 +159,9 @@ public static class Random
 {
     static readonly System.Random r = new();
     public static int Range(int minInclusive, int maxExclusive) => minInclusive < maxExclusive ? r.Next(minInclusive, maxExclusive) : minInclusive;
-    public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)r.NextDouble() * (maxInclusive - minInclusive);
 }
 
 // Inspector attributes: metadata only.
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
 public sealed class CreateAssetMenuAttribute : Attribute { public string fileName, menuName; }

@@ -47,71 +47,51 @@ public class RenderTexture : Texture
     public RenderTexture(int width, int height, int depth) : base(width, height) { }
 }
 
-public class Sprite : Object
-{
-    public Texture2D texture { get; private set; }
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
-}
+public class Sprite : Object { }
 
-public class Material : Object
-{
-    public Color color = Color.white;
-}
+public class Material : Object { }
 
-// material and sharedMaterial are one reference here (no per-renderer copies).
 public class Renderer : Component
 {
     public bool enabled { get; set; } = true;
     public Material sharedMaterial { get; set; }
-    public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 }
 
 public class SpriteRenderer : Renderer
 {
     public Sprite sprite;
-    public Color color = Color.white;
 }
 
 public class LineRenderer : Renderer
 {
-    Vector3[] pts = { };
-    public float startWidth = 1, endWidth = 1, widthMultiplier = 1;
+    internal Vector3[] pts = { };
+    public float startWidth = 1, endWidth = 1;
     public Color startColor = Color.white, endColor = Color.white;
-    public bool useWorldSpace = true;
     public int positionCount { get => pts.Length; set => Array.Resize(ref pts, value); }
     public void SetPosition(int index, Vector3 position) => pts[index] = position;
     public Vector3 GetPosition(int index) => pts[index];
     public void SetPositions(Vector3[] positions) => Array.Copy(positions, pts, Math.Min(positions.Length, pts.Length));
-    public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, pts.Length); Array.Copy(pts, positions, n); return n; }
-    // Start and end colours as a two-key gradient.
-    public Gradient colorGradient
-    {
-        get => new() { colorKeys = new GradientColorKey[] { new(startColor, 0), new(endColor, 1) }, alphaKeys = new GradientAlphaKey[] { new(startColor.a, 0), new(endColor.a, 1) } };
-        set => (startColor, endColor) = (value.Evaluate(0), value.Evaluate(1));
-    }
-    internal Vector3 World(int i) => useWorldSpace ? pts[i] : transform.TransformPoint(pts[i]);
 }
 
 public class Camera : Behaviour
 {
     public RenderTexture targetTexture;
-    public float orthographicSize = 5;
 
     // Draws the enabled sprite and line renderers of active objects into targetTexture: a sprite
-    // fills it with its colour, a line marks its points (orthographic view centred on the camera).
+    // fills it white, a line marks its world points (orthographic size 5, centred on the camera).
     public void Render()
     {
         var rt = targetTexture;
         if (rt == null) return;
         Array.Fill(rt.pixels, Color.clear);
         rt.renderedLines.Clear();
-        float u = rt.height / (2 * orthographicSize);
+        float u = rt.height / 10f;
         var c = transform.position;
         foreach (var r in GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<Renderer>()).Where(r => r.enabled).ToList())
-            if (r is SpriteRenderer { sprite: not null } s) Array.Fill(rt.pixels, s.color);
+            if (r is SpriteRenderer { sprite: not null }) Array.Fill(rt.pixels, Color.white);
             else if (r is LineRenderer { positionCount: > 0 } l)
             {
-                var w = Enumerable.Range(0, l.positionCount).Select(l.World).ToArray();
+                var w = l.pts.ToArray();
                 rt.renderedLines.Add((w, l.startColor, l.startWidth, l.sharedMaterial));
                 foreach (var p in w) rt.Set((int)((p.x - c.x) * u + rt.width / 2f), (int)((p.y - c.y) * u + rt.height / 2f), l.startColor);
             }
@@ -123,13 +103,12 @@ public class Canvas : Behaviour { }
 public class CanvasGroup : Behaviour
 {
     public float alpha = 1;
-    public bool interactable = true, blocksRaycasts = true;
+    public bool interactable = true;
 }
 
 public class RectTransform : Transform
 {
     public Vector2 sizeDelta = new(100, 100);
-    public Vector2 anchoredPosition { get => localPosition; set => localPosition = new(value.x, value.y, localPosition.z); }
     // The pivot is the centre: the rect spans sizeDelta around the local origin.
     public Rect rect => new(-sizeDelta.x / 2, -sizeDelta.y / 2, sizeDelta.x, sizeDelta.y);
 }

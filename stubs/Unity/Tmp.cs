@@ -4,23 +4,20 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace TMPro;
 
 public struct TMP_LinkInfo
 {
-    internal string id, text;
-    public int linkTextfirstCharacterIndex, linkTextLength;
+    internal string id;
+    internal int first, length;
     public string GetLinkID() => id;
-    public string GetLinkText() => text;
 }
 
 public class TMP_TextInfo
 {
     public TMP_LinkInfo[] linkInfo = { };
-    public int linkCount;
 }
 
 public class TMP_Text : Graphic
@@ -46,18 +43,16 @@ public class TMP_Text : Graphic
                 var name = m.Groups[2].Value.ToLowerInvariant();
                 if (name == "br") sb.Append('\n');
                 else if (name == "link" && m.Groups[1].Length == 0)
-                    links.Add(new TMP_LinkInfo { id = m.Groups[3].Value, linkTextfirstCharacterIndex = sb.Length });
+                    links.Add(new TMP_LinkInfo { id = m.Groups[3].Value, first = sb.Length });
                 else if (name == "link" && links.Count > 0)
                 {
                     var l = links[^1];
-                    l.linkTextLength = sb.Length - l.linkTextfirstCharacterIndex;
-                    l.text = sb.ToString(l.linkTextfirstCharacterIndex, l.linkTextLength);
+                    l.length = sb.Length - l.first;
                     links[^1] = l;
                 }
             }
             plain = sb.Append(raw, at, raw.Length - at).ToString();
             textInfo.linkInfo = links.ToArray();
-            textInfo.linkCount = links.Count;
         }
     }
 
@@ -68,10 +63,8 @@ public class TextMeshProUGUI : TMP_Text { }
 
 public class TMP_InputField : Selectable
 {
-    public class OnChangeEvent : UnityEvent<string> { }
-    public OnChangeEvent onValueChanged = new();
     string t = "";
-    public string text { get => t; set { if (t != (value ??= "")) onValueChanged.Invoke(t = value); } }
+    public string text { get => t; set => t = value ?? ""; }
 }
 
 public static class TMP_TextUtilities
@@ -80,6 +73,6 @@ public static class TMP_TextUtilities
     public static int FindIntersectingLink(TMP_Text text, Vector3 position, Camera camera)
     {
         int i = Mathf.FloorToInt(position.x - text.transform.position.x);
-        return Array.FindIndex(text.textInfo.linkInfo, l => i >= l.linkTextfirstCharacterIndex && i < l.linkTextfirstCharacterIndex + l.linkTextLength);
+        return Array.FindIndex(text.textInfo.linkInfo, l => i >= l.first && i < l.first + l.length);
     }
 }

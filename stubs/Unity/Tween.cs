@@ -9,21 +9,18 @@ namespace DG.Tweening;
 
 public delegate T DOGetter<out T>();
 public delegate void DOSetter<in T>(T pNewValue);
-public delegate void TweenCallback();
 
-public enum Ease { Unset, Linear, InQuad, OutQuad, InOutQuad, OutBack, OutBounce }
+public enum Ease { OutQuad, OutBounce }
 
 public abstract class Tween
 {
     internal object target;
-    internal float duration, delay, elapsed;
+    internal float duration, elapsed;
     internal Ease ease = Ease.OutQuad;
     internal bool active = true, begun;
     internal Action begin;
     internal Action<float> apply;
-    internal TweenCallback onComplete;
 
-    public bool IsActive() => active;
     public void Kill(bool complete = false) { if (active && complete) Apply(1); active = false; }
 
     internal void Update(float dt)
@@ -31,7 +28,7 @@ public abstract class Tween
         // Like DOTween's safe mode: a tween whose target was destroyed just stops.
         if (target is UnityEngine.Object o && !o) { active = false; return; }
         elapsed += dt;
-        if (elapsed >= delay) Apply(duration > 0 ? Math.Min(1, (elapsed - delay) / duration) : 1);
+        Apply(duration > 0 ? Math.Min(1, elapsed / duration) : 1);
     }
 
     void Apply(float p)
@@ -39,23 +36,11 @@ public abstract class Tween
         try
         {
             if (!begun) { begun = true; begin?.Invoke(); }
-            apply(Curve(ease, p));
-            if (p < 1) return;
-            active = false;
-            onComplete?.Invoke();
+            apply(ease == Ease.OutBounce ? Bounce(p) : 1 - (1 - p) * (1 - p)); // else OutQuad, DOTween's default
+            if (p >= 1) active = false;
         }
         catch (Exception e) { active = false; Debug.LogException(e); }
     }
-
-    static float Curve(Ease e, float p) => e switch
-    {
-        Ease.Linear => p,
-        Ease.InQuad => p * p,
-        Ease.InOutQuad => p < .5f ? 2 * p * p : 1 - 2 * (1 - p) * (1 - p),
-        Ease.OutBack => 1 + (p - 1) * (p - 1) * (2.70158f * (p - 1) + 1.70158f),
-        Ease.OutBounce => Bounce(p),
-        _ => 1 - (1 - p) * (1 - p), // OutQuad, DOTween's default
-    };
 
     static float Bounce(float p)
     {
@@ -73,7 +58,7 @@ public static class DOTween
 {
     internal static readonly List<Tween> tweens = new();
 
-    // The start value is read when the tween begins (after its delay).
+    // The start value is read when the tween begins (its first frame).
     public static Tweener To<T>(DOGetter<T> getter, DOSetter<T> setter, T endValue, float duration)
     {
         T from = default;
@@ -109,17 +94,12 @@ public static class TweenSettingsExtensions
 {
     public static T SetTarget<T>(this T t, object target) where T : Tween { t.target = target; return t; }
     public static T SetEase<T>(this T t, Ease ease) where T : Tween { t.ease = ease; return t; }
-    public static T SetDelay<T>(this T t, float delay) where T : Tween { t.delay = delay; return t; }
-    public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { t.onComplete = action; return t; }
 }
 
 public static class ShortcutExtensions
 {
     public static Tweener DOScale(this Transform target, Vector3 endValue, float duration) =>
         DOTween.To(() => target.localScale, v => target.localScale = v, endValue, duration).SetTarget(target);
-
-    public static Tweener DOScale(this Transform target, float endValue, float duration) =>
-        target.DOScale(new Vector3(endValue, endValue, endValue), duration);
 
     // Moves to endValue in numJumps parabolic hops of height jumpPower.
     public static Tweener DOLocalJump(this Transform target, Vector3 endValue, float jumpPower, int numJumps, float duration)
@@ -131,9 +111,6 @@ public static class ShortcutExtensions
 
     public static Tweener DONormalizedPos(this ScrollRect target, Vector2 endValue, float duration) =>
         DOTween.To(() => target.normalizedPosition, v => target.normalizedPosition = v, endValue, duration).SetTarget(target);
-
-    public static Tweener DOFade(this CanvasGroup target, float endValue, float duration) =>
-        DOTween.To(() => target.alpha, v => target.alpha = v, endValue, duration).SetTarget(target);
 
     public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
 }

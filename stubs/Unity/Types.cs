@@ -1,16 +1,13 @@
-// Stand-in for UnityEngine's value types: Mathf, Vector2/3/4, Quaternion (Euler angles only), Color, Color32, Gradient, Rect.
+// Stand-in for UnityEngine's value types: Mathf, Vector2/3/4, Color, Color32, Gradient, Rect.
 using System;
 
 namespace UnityEngine;
 
 public static class Mathf
 {
-    public const float PI = MathF.PI;
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
-    public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Abs(float f) => Math.Abs(f);
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0, 1);
@@ -23,7 +20,6 @@ public static class Mathf
 
 public record struct Vector2(float x, float y)
 {
-    public static Vector2 zero => default;
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
@@ -48,14 +44,6 @@ public record struct Vector4(float x, float y, float z, float w)
     public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
 }
 
-// Keeps Euler angles only; no rotation maths is done with it.
-public record struct Quaternion
-{
-    public Vector3 eulerAngles;
-    public static Quaternion identity => default;
-    public static Quaternion Euler(float x, float y, float z) => new() { eulerAngles = new(x, y, z) };
-}
-
 public record struct Color(float r, float g, float b, float a = 1)
 {
     public static Color white => new(1, 1, 1);
@@ -78,8 +66,8 @@ public record struct GradientAlphaKey(float alpha, float time);
 // Blends linearly between keys (sorted by time).
 public class Gradient
 {
-    public GradientColorKey[] colorKeys { get; set; } = { new(Color.white, 0) };
-    public GradientAlphaKey[] alphaKeys { get; set; } = { new(1, 0) };
+    GradientColorKey[] colorKeys = { new(Color.white, 0) };
+    GradientAlphaKey[] alphaKeys = { new(1, 0) };
     public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
 
     public Color Evaluate(float time)

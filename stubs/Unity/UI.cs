@@ -6,17 +6,16 @@ namespace UnityEngine.UI;
 
 public class Graphic : MonoBehaviour
 {
-    public virtual Color color { get; set; } = Color.white;
+    public Color color { get; set; } = Color.white;
     public RectTransform rectTransform => (RectTransform)transform;
 }
 
 public class Image : Graphic
 {
     Sprite over;
-    float fill = 1;
     public Sprite sprite { get; set; }
     public Sprite overrideSprite { get => over ?? sprite; set => over = value; }
-    public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
+    public float fillAmount = 1;
 }
 
 public class RawImage : Graphic
@@ -29,11 +28,7 @@ public class Selectable : MonoBehaviour
     public bool interactable { get; set; } = true;
 }
 
-public class Button : Selectable
-{
-    public class ButtonClickedEvent : UnityEvent { }
-    public ButtonClickedEvent onClick { get; set; } = new();
-}
+public class Button : Selectable { }
 
 public class ToggleGroup : MonoBehaviour
 {
