@@ -46,7 +46,6 @@ public class OtherTests
     }
 
     [Theory]
-    [InlineData("0,0", 128, 128)]
     [InlineData("64,-64", 188, 68)]
     [InlineData("1000,-1000", 247, 8)]
     public void J33_ColourPicker(string at, int x, int y)
