@@ -44,6 +44,7 @@ public sealed class Game : IDisposable
     {
         Debug.onLog -= OnLog;
         foreach (var c in others) c.Dispose();
+        Frames.RealTime = false;
         Frames.Reset();
         Server.Dispose();
     }

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using com.unity.mgobe;
 using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
@@ -51,14 +53,28 @@ public class StartTests
     {
         using var g = new Game();
         PlayerPrefs.SetInt("privacy_first", 1);
-        var me = g.Player(SystemInfo.deviceUniqueIdentifier);
-        g.Call(c => me.CreateRoom(Game.Me("A"), "r", version + ";jielong", 4, false, JsonConvert.SerializeObject(DrawGameRoomCustomProperties.GetDefault()), c));
+        // the game's own player, in a room before the game's first frame (callbacks inline: no frame runs meanwhile)
+        var frames = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        using (var me = new MgobeClient("127.0.0.1:" + g.Server.MgobePort, SystemInfo.deviceUniqueIdentifier))
+        {
+            SynchronizationContext.SetSynchronizationContext(frames);
+            foreach (var call in new Action<Action<ResponseEvent>>[] { me.Connect, c => me.CreateRoom(Game.Me("A"), "r", version + ";jielong", 4, false, JsonConvert.SerializeObject(DrawGameRoomCustomProperties.GetDefault()), c) })
+            {
+                var done = new ManualResetEventSlim();
+                var code = -1;
+                call(r => { code = r.Code; done.Set(); });
+                Assert.True(done.Wait(5000) && code == 0);
+            }
+        }
         g.Check(g.Until(() => g.Active("errorDialog") || g.Seen("游戏版本号不一致")));
+        // frames paced as the host paces them from here on
+        Frames.RealTime = true;
         if (tap != null) g.Do("errorDialog." + tap);
         g.ToStartMenu();
         Assert.Equal(tap != null, g.Seen("要返回上次所在的房间继续游戏吗？"));
-        Assert.Equal(tap == "OnYesClicked", NetworkManager.TryGetCurrentRoom(out _));
-        if (tap == "OnYesClicked") g.Check(g.Until(() => g.Active("readyListView")));
+        Assert.Equal(tap == "OnYesClicked", NetworkManager.TryGetCurrentRoom(out var room));
+        if (room != null) g.Check(g.Until(() => g.Active("readyListView") && g.Text("readyListView.roomIDText") == "房间号：" + room.RoomInfo.Id, 5));
     }
 
     [Theory]

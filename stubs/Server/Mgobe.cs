@@ -24,7 +24,6 @@ sealed class RoomData
     public List<Player> PlayerList = new();
     public uint MaxPlayers;
     public bool IsPrivate, IsForbidJoin;
-    [JsonIgnore] public long Start = MgobeService.Now();
     [JsonIgnore] public Dictionary<string, string[]> Paints = new();
 }
 
@@ -75,7 +74,9 @@ sealed class MgobeService : IDisposable
         {
             while (true)
             {
+                // no Nagle delay: a reply and the broadcasts after it leave together
                 var c = new Conn { Tcp = listener.AcceptTcpClient() };
+                c.Tcp.NoDelay = true;
                 c.Writer = new StreamWriter(c.Tcp.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
                 new Thread(() => Serve(c)) { IsBackground = true }.Start();
             }
@@ -284,7 +285,7 @@ sealed class MgobeService : IDisposable
         switch ((string)command["Command"])
         {
             case "GetCurrentStage":
-                ToSender(c, room, State(room));
+                ToSender(c, room, State(room, Now()));
                 break;
             case "PlayerSubmitPaint":
                 var index = (int)args["index"];
@@ -292,7 +293,7 @@ sealed class MgobeService : IDisposable
                 room.Paints[me][index] = (string)args["paint"];
                 break;
             case "FetchPaintCache":
-                var state = State(room);
+                var state = State(room, Now());
                 state["RewindingPaints"] = new JObject(args.Select(t => (string)t).Distinct().Select(id => new JProperty(id,
                     room.Paints.TryGetValue(id, out var chunks) && chunks.All(x => x != null)
                         ? JObject.FromObject(new { ConfirmState = 1, Paint = chunks })
@@ -302,13 +303,14 @@ sealed class MgobeService : IDisposable
         }
     }
 
-    // Version = the leading number of the room type ("7;jielong" -> 7), i.e. the game version that made the room
-    static JObject State(RoomData room) => new()
+    // Version = the leading number of the room type ("7;jielong" -> 7), i.e. the game version that made the room;
+    // stamped with the server time at which it is sent, as GameStateController.Test stamps the states it injects
+    static JObject State(RoomData room, long now) => new()
     {
         ["Stage"] = 0,
         ["Version"] = int.TryParse(new string(room.Type.TakeWhile(char.IsDigit).ToArray()), out var v) ? v : 0,
-        ["StartServerUTC"] = room.Start,
-        ["CurrentServerUTC"] = Now(),
+        ["StartServerUTC"] = now,
+        ["CurrentServerUTC"] = now,
     };
 
     void ToSender(Conn c, RoomData room, JObject state) =>
