@@ -76,16 +76,26 @@ public static class Program
             case "resume": Frames.SendApplicationMessage("OnApplicationPause", false); return;
             case "quit": Application.Quit(); return;
             case "wait": busyUntil = Now + double.Parse(rest); return;
-            case "screen": foreach (var g in scene.Roots) Screen(g.transform, ""); return;
-            case "draw": GameManager.instance.DrawStroke(rest.Split(' ').Select(p => (Vector3)Vec(p)).ToArray()); return;
-            case "press": Picker().OnPointerDown(Ped(rest)); return;
+            case "screen":
+                Console.WriteLine($"[渲染] 目标帧率{Application.targetFrameRate} 渲染间隔{UnityEngine.Rendering.OnDemandRendering.renderFrameInterval}");
+                foreach (var g in scene.Roots) Screen(g.transform, "");
+                return;
+            case "draw":
+                Input.SimulateStroke();
+                GameManager.instance.DrawStroke(rest.Split(' ').Select(p => (Vector3)Vec(p)).ToArray()); return;
+            case "press":
+                Input.SetTouch(true);
+                Picker().OnPointerDown(Ped(rest));
+                return;
             case "drag":
+                Input.SetTouch(true);
                 var p = Picker();
                 if (!dragging) p.OnBeginDrag(Ped(rest));
                 dragging = true;
                 p.OnDrag(Ped(rest));
                 return;
             case "release":
+                Input.SetTouch(false);
                 if (dragging) Picker().OnEndDrag(null);
                 dragging = false;
                 Picker().OnPointerUp(null);

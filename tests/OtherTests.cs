@@ -79,16 +79,26 @@ public class OtherTests
     public void J35_FrameRate()
     {
         using var g = new Game();
+        string Rendering()
+        {
+            var output = Console.Out;
+            var screen = new StringWriter();
+            Console.SetOut(screen);
+            try { g.Do("screen"); }
+            finally { Console.SetOut(output); }
+            return screen.ToString().Split('\n')[0];
+        }
         g.ToRoomList();
-        Assert.Equal(60, Application.targetFrameRate);
         g.Check(g.Until(() => OnDemandRendering.renderFrameInterval == 2));
+        Assert.Equal("[渲染] 目标帧率60 渲染间隔2", Rendering());
         g.Do("roomListView.TryCreateRoom");
         g.Do("roomSettingsView.timeNode.OnRightClicked");
-        Assert.Equal(1, OnDemandRendering.renderFrameInterval);
+        Assert.Equal("[渲染] 目标帧率60 渲染间隔1", Rendering());
         g.Check(g.Until(() => OnDemandRendering.renderFrameInterval == 2));
-        Input.touchCount = 1;
-        Frames.Step();
-        Input.touchCount = 0;
+        g.Do("press 1,1");
+        Frames.RunFor(1);
+        Assert.Equal(1, OnDemandRendering.renderFrameInterval);
+        g.Do("release");
         Frames.RunFor(0.45f);
         Assert.Equal(1, OnDemandRendering.renderFrameInterval);
         Frames.RunFor(0.1f);

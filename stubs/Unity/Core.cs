@@ -280,7 +280,8 @@ public static class Frames
 
     public static void Step()
     {
-        const float dt = 1 / 60f;
+        // Application.targetFrameRate paces the frames as in Unity's player; unset, about 60 a second
+        var dt = 1f / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 60);
         Own();
         Time.frameCount++;
         Time.dt = dt;

@@ -82,16 +82,19 @@ public enum KeyCode { LeftAlt }
 
 public static class Input
 {
-    static volatile bool pending;
+    static volatile bool pending, finger, stroke;
     static readonly HashSet<KeyCode> held = new();
     public static bool anyKeyDown { get; private set; }
-    public static int touchCount { get; set; }
+    public static int touchCount { get; private set; }
     public static bool GetKey(KeyCode key) => held.Contains(key);
     // Host side: a key press makes anyKeyDown true for the next frame.
     public static void SimulateKeyDown() => pending = true;
     public static void SetKey(KeyCode key, bool down) { if (!down) held.Remove(key); else if (held.Add(key)) pending = true; }
-    internal static void NewFrame() { anyKeyDown = pending; pending = false; }
-    internal static void Clear() { held.Clear(); pending = anyKeyDown = false; touchCount = 0; }
+    // Host side: a finger held on screen from down until up; a pen stroke touches the screen for the next frame.
+    public static void SetTouch(bool down) => finger = down;
+    public static void SimulateStroke() => stroke = true;
+    internal static void NewFrame() { anyKeyDown = pending; touchCount = finger || stroke ? 1 : 0; pending = stroke = false; }
+    internal static void Clear() { held.Clear(); pending = anyKeyDown = finger = stroke = false; touchCount = 0; }
 }
 
 // Reads Resources/<path>.json (ScriptableObject) or Resources/<path>.<any> (TextAsset) beside the running assembly.
