@@ -92,7 +92,7 @@ public static class NetworkManager
         MyPlayerId = deviceId;
         currentRoom = null;
         client?.Dispose();
-        client = new MgobeClient(url, deviceId);
+        client = new MgobeClient(url, deviceId, appId, key);
         client.OnDisconnected += OnDisconnected;
         client.OnJoinRoom += b => { UpdateRoom(b.RoomInfo); onJoinRoom?.Invoke(b); };
         client.OnLeaveRoom += b => { onLeaveRoom?.Invoke(b); UpdateRoom(b.RoomInfo); };

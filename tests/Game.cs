@@ -119,11 +119,13 @@ public sealed class Game : IDisposable
     // another player on the same server, through the MGOBE client stand-in
     public MgobeClient Player(string id)
     {
-        var c = new MgobeClient("127.0.0.1:" + Server.MgobePort, id);
+        var c = Client(id);
         others.Add(c);
         Call(c.Connect);
         return c;
     }
+
+    public MgobeClient Client(string id) => new("127.0.0.1:" + Server.MgobePort, id, DrawGameSettings.Setting.mgobeAPPID, DrawGameSettings.Setting.mgobeKey);
 
     public static PlayerInfo Me(string name) => new() { Name = name, CustomProfile = "{\"userIconSeed\":3}" };
 

@@ -120,6 +120,15 @@ public class OtherTests
     }
 
     [Fact]
+    public void J36_AnotherGameKeyRefused()
+    {
+        using var g = new Game(server: StandInServer.Start(0, 0, Path.Combine(AppContext.BaseDirectory, "tcb_data.json"), StandInServer.DevGameId, "another key"));
+        PlayerPrefs.SetInt("privacy_first", 1);
+        g.Check(g.Logged("[对话框] 游戏ID或密钥错误，无法登录服务器"));
+        Assert.True(g.Text("errorDialog.yesText") == "重试" && !g.Seen("已连接服务器"));
+    }
+
+    [Fact]
     public void J37_UmengLifecycle()
     {
         using var g = new Game();

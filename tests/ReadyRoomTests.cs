@@ -112,7 +112,7 @@ public class ReadyRoomTests
     {
         using var g = new Game(player: true);
         var host = g.Get<ChatView>("chatView");
-        host.StartCoroutine(NetworkManager.Initialize("me", null, null, "127.0.0.1:" + g.Server.MgobePort, null));
+        host.StartCoroutine(NetworkManager.Initialize("me", DrawGameSettings.Setting.mgobeAPPID, DrawGameSettings.Setting.mgobeKey, "127.0.0.1:" + g.Server.MgobePort, null));
         g.Check(g.Logged("已连接服务器"));
         host.StartCoroutine(NetworkManager.CreateRoom("甲", "{}", default, "r", Constants.PublicGameMode, 8, false, DrawGameRoomCustomProperties.GetDefault(), null));
         g.Check(g.Until(() => Now != null));

@@ -56,7 +56,7 @@ public class StartTests
         // the game's own player, in a room before the game's first frame (callbacks inline: no frame runs meanwhile)
         var frames = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(null);
-        using (var me = new MgobeClient("127.0.0.1:" + g.Server.MgobePort, SystemInfo.deviceUniqueIdentifier))
+        using (var me = g.Client(SystemInfo.deviceUniqueIdentifier))
         {
             SynchronizationContext.SetSynchronizationContext(frames);
             foreach (var call in new Action<Action<ResponseEvent>>[] { me.Connect, c => me.CreateRoom(Game.Me("A"), "r", version + ";jielong", 4, false, JsonConvert.SerializeObject(DrawGameRoomCustomProperties.GetDefault()), c) })

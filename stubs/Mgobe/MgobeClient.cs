@@ -1,5 +1,6 @@
 // Stand-in for the MGOBE client SDK (com.unity.mgobe): talks to stubs/Server over TCP loopback, one JSON object per line.
-// API: var c = new MgobeClient("127.0.0.1:5701", playerId); c.Connect(cb) (Data = server time, Unix ms). Each call ends in
+// API: var c = new MgobeClient("127.0.0.1:5701", playerId, gameId, secretKey); c.Connect(cb) logs in with the game id and key
+// (Data = server time, Unix ms; code 6 for another game id or key). Each call ends in
 // cb(ResponseEvent {Code: 0 or an error code, Data}); callbacks and events are Post()ed to the SynchronizationContext current
 // when the client was made (inline if none). me = PlayerInfo {Name, CustomProfile, CustomPlayerStatus}.
 //   CreateRoom(me, name, type, maxPlayers, isPrivate, customProperties), JoinRoom(id, me), MatchRoom(me, name, type, maxPlayers,
@@ -37,7 +38,7 @@ namespace com.unity.mgobe
         public event Action<RecvFromGameSvrBst> OnRecvFromGameSvr;
         public event Action<RecvFromClientBst> OnRecvFromClient;
 
-        readonly string host, playerId;
+        readonly string host, playerId, gameId, secretKey;
         readonly int port;
         readonly SynchronizationContext context = SynchronizationContext.Current;
         readonly Dictionary<int, Action<int, JToken>> pending = new();
@@ -46,8 +47,9 @@ namespace com.unity.mgobe
         int lastId;
         bool connected, disposed;
 
-        public MgobeClient(string url, string playerId)
+        public MgobeClient(string url, string playerId, string gameId, string secretKey)
         {
+            (this.gameId, this.secretKey) = (gameId, secretKey);
             var colon = url.LastIndexOf(':');
             host = url[..colon];
             port = int.Parse(url[(colon + 1)..]);
@@ -72,7 +74,7 @@ namespace com.unity.mgobe
                     writer = new StreamWriter(t.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
                 }
                 new Thread(() => Read(t)) { IsBackground = true }.Start();
-                Send("Login", new { PlayerId = playerId }, (code, data) =>
+                Send("Login", new { PlayerId = playerId, GameId = gameId, SecretKey = secretKey }, (code, data) =>
                 {
                     if (code == 0) connected = true;
                     else t.Close();

@@ -36,8 +36,9 @@ sealed class Conn
 
 sealed class MgobeService : IDisposable
 {
-    const int NotConnected = 5, BadRequest = 4, NoRoom = 10, Full = 11, Forbidden = 12, AlreadyIn = 13, NotIn = 14, OwnerOnly = 15, NoPlayer = 16;
+    const int NotConnected = 5, WrongGame = 6, BadRequest = 4, NoRoom = 10, Full = 11, Forbidden = 12, AlreadyIn = 13, NotIn = 14, OwnerOnly = 15, NoPlayer = 16;
     public readonly int Port;
+    readonly string gameId, secretKey;
     readonly TcpListener listener;
     readonly object gate = new();
     readonly Dictionary<string, Conn> online = new();
@@ -49,8 +50,10 @@ sealed class MgobeService : IDisposable
 
     public static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-    public MgobeService(int port)
+    // serves the one game of that id and key
+    public MgobeService(int port, string gameId, string secretKey)
     {
+        (this.gameId, this.secretKey) = (gameId, secretKey);
         listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -148,6 +151,7 @@ sealed class MgobeService : IDisposable
         {
             var id = (string)m["PlayerId"];
             if (string.IsNullOrEmpty(id)) return BadRequest;
+            if ((string)m["GameId"] != gameId || (string)m["SecretKey"] != secretKey) return WrongGame;
             if (online.TryGetValue(id, out var old) && old != c)
             {
                 // the newest login wins: the old connection is told and closed without going offline
