@@ -85,11 +85,12 @@ public static class Program
                 GameManager.instance.DrawStroke(rest.Split(' ').Select(p => (Vector3)Vec(p)).ToArray()); return;
             case "press":
                 Input.SetTouch(true);
-                Picker().OnPointerDown(Ped(rest));
+                if (Shown(Picker())) Picker().OnPointerDown(Ped(rest));
                 return;
             case "drag":
                 Input.SetTouch(true);
                 var p = Picker();
+                if (!Shown(p)) return;
                 if (!dragging) p.OnBeginDrag(Ped(rest));
                 dragging = true;
                 p.OnDrag(Ped(rest));
@@ -100,7 +101,10 @@ public static class Program
                 dragging = false;
                 Picker().OnPointerUp(null);
                 return;
-            case "click": scene.Get<PrivacyBar>("privacyBar").OnPointerClick(Ped(rest)); return;
+            case "click":
+                var bar = scene.Get<PrivacyBar>("privacyBar");
+                if (Shown(bar)) bar.OnPointerClick(Ped(rest));
+                return;
             case "alt":
                 Input.SetKey(KeyCode.LeftAlt, true);
                 try { Run(rest); } finally { Input.SetKey(KeyCode.LeftAlt, false); }
@@ -114,15 +118,24 @@ public static class Program
     static Vector2 Vec(string s) { var v = s.Split(','); return new Vector2(float.Parse(v[0]), float.Parse(v[1])); }
     static PointerEventData Ped(string s) => new PointerEventData(null) { position = Vec(s) };
 
-    // <object>.<Method> [args]: a tap or UI event by reflection (also the private Test hook: a word
-    // naming a string field of the object, e.g. "gameStateController.Test rankJson", gives its value)
+    // A tap reaches an object only while it is shown and no CanvasGroup above it has interactable off.
+    static bool Shown(Component c)
+    {
+        var shown = c.gameObject.activeInHierarchy;
+        for (var t = c.transform; t != null; t = t.parent) shown &= t.GetComponent<CanvasGroup>() is not { interactable: false };
+        if (!shown) Debug.LogWarning("点击未生效（未显示或不可操作）: " + c.gameObject.name);
+        return shown;
+    }
+
+    // <object>.<Method> [args]: a tap or UI event by reflection; in editor mode also the private Test hook
+    // (a word naming a string field of the object, e.g. "gameStateController.Test rankJson", gives its value)
     static void Call(string verb, string rest)
     {
         var dot = verb.LastIndexOf('.');
         scene.Objects.TryGetValue(verb[..Math.Max(dot, 0)], out var target);
         var type = target?.GetType();
         var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var m = type?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+        var m = type?.GetMethods(BindingFlags.Public | (Application.isEditor ? BindingFlags.NonPublic : 0) | BindingFlags.Instance)
             .Where(x => x.Name == verb[(dot + 1)..])
             .OrderBy(x => Math.Abs(x.GetParameters().Length - words.Length))
             .FirstOrDefault();
@@ -131,6 +144,7 @@ public static class Program
             Debug.LogWarning("未知命令: " + verb);
             return;
         }
+        if (target is Component c && !Shown(c)) return;
         if (target is GameStateController) scene.UseRoomPlayers();
         var ps = m.GetParameters();
         var args = new object[ps.Length];

@@ -52,6 +52,8 @@ public sealed class Game : IDisposable
     public T Get<T>(string name) => Scene.Get<T>(name);
     public bool Active(string name) => Get<GameObject>(name).activeInHierarchy;
     public string Text(string name) => Get<TMP_Text>(name).GetParsedText();
+    // a view a player can tap: shown and done fading in
+    public bool Shown(string view) => Active(view) && Get<FadeableView>(view) is not { isFadingIn: true };
 
     // a typed line, as the host runs it
     public void Do(string line)
@@ -87,7 +89,7 @@ public sealed class Game : IDisposable
         Check(Until(() =>
         {
             if (Active("firstPrivacyWindow") && !Get<FirstPrivacyWindow>("firstPrivacyWindow").isFadingIn) Program.Run("firstPrivacyWindow.OnConfirmClicked");
-            if (Active("broadcastWindow") && !Get<BroadcastWindow>("broadcastWindow").isFadingIn) Program.Run("broadcastWindow.OnCloseClicked");
+            if (Shown("broadcastWindow") && !Get<BroadcastWindow>("broadcastWindow").isFadingOut) Program.Run("broadcastWindow.OnCloseClicked");
             return Get<GameStateController>("gameStateController").GameReady;
         }));
     }

@@ -9,8 +9,10 @@ using com.unity.mgobe;
 using IndieStudio.DrawingAndColoring.Logic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using LeTai.TrueShadow;
 using Unity.Collections;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 public class GameTests
@@ -31,7 +33,6 @@ public class GameTests
 
     static string RoomId => NetworkManager.TryGetCurrentRoom(out var r) ? r.RoomInfo.Id : null;
     static string Me => NetworkManager.MyPlayerId;
-    static bool Shown(Game g, string view) => g.Active(view) && !g.Get<FadeableView>(view).isFadingIn;
     static bool Sent(Game g, string text) => g.Server.Commands.Any(c => c.Contains(text));
     // a Test* hook a frame after the last one (a state stamped in the same frame counts as older), then frames until done
     static void Hook(Game g, string hook, Func<bool> done)
@@ -68,6 +69,7 @@ public class GameTests
             var b = g.Player("v" + v);
             var r = (RoomInfo)g.Call(cb => b.CreateRoom(Game.Me("b"), "r", v + ";jielong", 4, false, null, cb)).Data;
             g.Do("roomListView.OnSearchButtonClicked");
+            g.Check(g.Until(() => g.Shown("searchRoomView")));
             g.Do("searchRoomView.input = " + r.Id);
             g.Do("searchRoomView.OnConfirm");
             g.Check(g.Until(() => g.Active("errorDialog")));
@@ -87,7 +89,7 @@ public class GameTests
         var gsc = g.Get<GameStateController>("gameStateController");
         foreach (var (hook, view, music) in new[] { ("TestPrepareTick", "readyListView", "Lobby"), ("TestChooseWord", "paintView", "Gaming"), ("TestRewind1", "rewindView", "Rewinding") })
         {
-            Hook(g, hook, () => Shown(g, view));
+            Hook(g, hook, () => g.Shown(view));
             Assert.Equal(music, SoundController.CurrentMusic.ToString());
         }
         // states older than the kept one, as the server sends them: ignored, but a rewinding drawing is cached
@@ -103,7 +105,7 @@ public class GameTests
         Hook(g, "TestRate", () => g.Text("rewindChooseView.tipText") != "");
         Assert.Equal(DefaultPaint, Lines(g.Get<RewindChooseNode>("rewindChooseNodes1").rawImage.texture));
         Assert.True(Sent(g, $"\"FetchPaintCache\",\"Args\":[\"{Me}\"]}}"));
-        Hook(g, "Test rankJson", () => Shown(g, "rewardRankView"));
+        Hook(g, "Test rankJson", () => g.Shown("rewardRankView"));
         Assert.Equal("Rewinding", SoundController.CurrentMusic.ToString());
     }
 
@@ -138,7 +140,7 @@ public class GameTests
     {
         using var g = new Game();
         var b = InRoom(g)[0];
-        Hook(g, "TestChooseWord", () => Shown(g, "selectWordView"));
+        Hook(g, "TestChooseWord", () => g.Shown("selectWordView"));
         Assert.Equal("苹果 长颈鹿 火锅", string.Join(" ", new[] { 0, 1, 2 }.Select(i => g.Text("selectWordView.buttonText" + i))));
         Assert.InRange(int.Parse(g.Text("selectWordView.timerText")), 18, 20);
         g.Do("selectWordView.OnChooseClicked 1");
@@ -154,7 +156,7 @@ public class GameTests
     {
         using var g = new Game();
         var b = InRoom(g)[0];
-        Hook(g, "TestPaint", () => Shown(g, "paintCanvas"));
+        Hook(g, "TestPaint", () => g.Shown("paintCanvas"));
         Assert.Equal($"房间编号 [ {RoomId} ]\n作画题目 [ 2/4 ]\n长颈鹿|来自\nb", g.Text("paintView.paintQuestionText") + "|" + g.Text("paintView.fromText"));
         Assert.InRange(int.Parse(g.Text("paintCanvas.timerText")), 88, 90);
         g.Do("paintCanvas.OnSubmitClicked");
@@ -181,7 +183,7 @@ public class GameTests
     {
         using var g = new Game();
         InRoom(g);
-        Hook(g, "TestAnswer", () => Shown(g, "answerView"));
+        Hook(g, "TestAnswer", () => g.Shown("answerView"));
         var v = g.Get<PaintAnswerView>("answerView");
         Assert.Same(v.paintRT, v.paintImage.texture);
         Assert.Equal(DefaultPaint, Lines(v.paintRT));
@@ -234,10 +236,10 @@ public class GameTests
     {
         using var g = new Game();
         var b = InRoom(g)[0];
-        Hook(g, "TestRate", () => Shown(g, "rewindChooseView"));
+        Hook(g, "TestRate", () => g.Shown("rewindChooseView"));
         g.Call(b.LeaveRoom);
         g.Check(g.Until(() => NetworkManager.TryGetCurrentRoom(out var r) && r.RoomInfo.PlayerList.Count == 1));
-        Hook(g, "Test rankJson", () => Shown(g, "rewardRankView"));
+        Hook(g, "Test rankJson", () => g.Shown("rewardRankView"));
         string Node(int i) => g.Text($"rewardRankNodes{i}.nameText") + " " + g.Text($"rewardRankNodes{i}.cupText");
         Assert.Equal($"{UserInfo.userCustomName} x2|未知玩家 x1|False", Node(0) + "|" + Node(1) + "|" + g.Active("rewardRankNodes2"));
     }
@@ -258,10 +260,10 @@ public class GameTests
         var room = (RoomInfo)g.Call(cb => b.CreateRoom(new PlayerInfo { Name = "b", CustomProfile = "{\"hykbID\":\"hykb-b\"}" }, "r", Constants.PublicGameMode, 4, false,
             JsonConvert.SerializeObject(DrawGameRoomCustomProperties.GetDefault()), cb)).Data;
         gsc.StartCoroutine(NetworkManager.JoinRoom(UserInfo.userCustomName, UserInfo.GetProperty(true), default, room.Id, null, null));
-        g.Check(g.Until(() => Shown(g, "readyListView")));
+        g.Check(g.Until(() => g.Shown("readyListView")));
         Hook(g, "TestRewind3", () => g.Active("rewindNodes0"));
         g.Do("rewindNodes0.OnReportClicked");
-        g.Check(g.Until(() => Shown(g, "reportWindow")));
+        g.Check(g.Until(() => g.Shown("reportWindow")));
         var w = g.Get<ReportWindowView>("reportWindow");
         Assert.Equal("举报玩家\nb|True False False False|", g.Text("reportWindow.reportUserName") + "|" + string.Join(" ", w.allToggles.Select(t => t.isOn)) + "|" + w.inputField.text);
         g.Do("reportWindow.allToggles2 = true");
@@ -275,7 +277,7 @@ public class GameTests
         // a second report within 20 s: the window closes, nothing is sent
         Hook(g, "TestRewind2", () => g.Active("rewindNodes1"));
         g.Do("rewindNodes1.OnReportClicked");
-        g.Check(g.Until(() => Shown(g, "reportWindow")));
+        g.Check(g.Until(() => g.Shown("reportWindow")));
         g.Do("reportWindow.OnReportButtonClicked");
         g.Check(g.Until(() => !g.Active("reportWindow")));
         Frames.RunFor(1);
@@ -314,5 +316,26 @@ public class GameTests
         var empty = new PaintData();
         empty.FromJson(null, Allocator.Persistent);
         Assert.Equal("0 []", $"{empty.GetRequiredLineCount()} {empty.ToJson()}");
+    }
+
+    [Theory]
+    [InlineData("64,-64", 188, 68)]
+    [InlineData("1000,-1000", 247, 8)]
+    public void J33_ColourPicker(string at, int x, int y)
+    {
+        using var g = new Game();
+        InRoom(g);
+        Hook(g, "TestPaint", () => g.Shown("paintCanvas"));
+        var canvas = g.Get<Canvas>("colorPickerUI.colorPickerCanvas");
+        g.Do("press " + at);
+        Assert.True(canvas.enabled);
+        g.Do("drag " + at);
+        var c = new Color(x / 255f, y / 255f, 0.5f);
+        Assert.Equal(c, GameManager.instance.penColor);
+        Assert.Equal(c, g.Get<Image>("colorPickerUI.colorPicker").color);
+        Assert.Equal(c, g.Get<Image>("colorPickerUI.colorPresenter").color);
+        Assert.Equal(c with { a = 0.5f }, g.Get<TrueShadow>("colorPickerUI.colorPicker").Color);
+        g.Do("release");
+        Assert.False(canvas.enabled);
     }
 }

@@ -90,6 +90,8 @@ public class LobbyTests
         g.ToRoomList();
         var info = new RoomInfo { Id = "ABCDEFGHJ", MaxPlayers = 4, IsForbidJoin = forbid };
         info.PlayerList.AddRange(Enumerable.Range(0, players).Select(i => new PlayerInfo { Id = "p" + i }));
+        // the list shows one room
+        g.Get<GameObject>("roomListNodes0").SetActive(true);
         g.Get<RoomListNode>("roomListNodes0").SyncRoomInfo(info);
         Assert.Equal(shown, $"{g.Text("roomListNodes0.roomTimerText")}|{g.Get<UnityEngine.UI.Image>("roomListNodes0.disableCover").enabled}|{g.Get<UnityEngine.UI.Image>("roomListNodes0.gamingMark").enabled}");
         g.Do("roomListNodes0.OnSelfButtonClicked");
@@ -108,13 +110,14 @@ public class LobbyTests
         g.Do("roomListView.OnSearchButtonClicked");
         Assert.Equal(r.Id, g.Get<TMPro.TMP_InputField>("searchRoomView.input").text);
         g.Do("searchRoomView.input = ");
+        g.Check(g.Until(() => g.Shown("searchRoomView")));
         g.Do("searchRoomView.OnConfirm");
         Assert.True(g.Seen("[提示] 请输入正确的房间号"));
-        g.Until(() => !g.Get<SearchRoomView>("searchRoomView").isFadingIn);
         g.Do("searchRoomView.OnCancelClick");
         g.Check(g.Until(() => !g.Active("searchRoomView")));
         g.Do("roomListView.OnSearchButtonClicked");
         g.Do("searchRoomView.input = " + r.Id);
+        g.Check(g.Until(() => g.Shown("searchRoomView")));
         g.Do("searchRoomView.OnConfirm");
         g.Check(g.Until(() => g.Active("readyListView") && !g.Active("searchRoomView")));
     }

@@ -37,31 +37,14 @@ public class OtherTests
     [InlineData(8, "userWindow")]
     [InlineData(15, "privacyWindow")]
     [InlineData(13, null)]
-    public void J32_PrivacyBarLinks(int x, string window)
+    [InlineData(8, null, true)]
+    public void J32_PrivacyBarLinks(int x, string window, bool behindRoomList = false)
     {
         using var g = new Game();
+        if (behindRoomList) g.ToRoomList();
         g.Do($"click {x},0");
         Assert.Equal(window == "userWindow", g.Active("userWindow"));
         Assert.Equal(window == "privacyWindow", g.Active("privacyWindow"));
-    }
-
-    [Theory]
-    [InlineData("64,-64", 188, 68)]
-    [InlineData("1000,-1000", 247, 8)]
-    public void J33_ColourPicker(string at, int x, int y)
-    {
-        using var g = new Game();
-        var canvas = g.Get<Canvas>("colorPickerUI.colorPickerCanvas");
-        g.Do("press " + at);
-        Assert.True(canvas.enabled);
-        g.Do("drag " + at);
-        var c = new Color(x / 255f, y / 255f, 0.5f);
-        Assert.Equal(c, GameManager.instance.penColor);
-        Assert.Equal(c, g.Get<Image>("colorPickerUI.colorPicker").color);
-        Assert.Equal(c, g.Get<Image>("colorPickerUI.colorPresenter").color);
-        Assert.Equal(c with { a = 0.5f }, g.Get<TrueShadow>("colorPickerUI.colorPicker").Color);
-        g.Do("release");
-        Assert.False(canvas.enabled);
     }
 
     [Theory]

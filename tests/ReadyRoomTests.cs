@@ -49,9 +49,16 @@ public class ReadyRoomTests
     public void J18_ReadyAndCancel()
     {
         using var g = new Game();
-        var id = g.CreateRoom();
+        g.ToRoomList();
+        g.Do("roomListView.TryCreateRoom");
+        g.Do("roomSettingsView.OnConfirmClicked");
+        g.Check(g.Until(() => g.Active("readyListView")));
+        // a tap while the ready room fades in is not taken
+        g.Do("readyListView.OnReadyButtonClicked");
+        g.Check(g.Until(() => g.Shown("readyListView") && !g.Get<ConnectionCircle>("connectionCircle").IsOn));
+        Assert.DoesNotContain(g.Server.Commands, c => c.Contains("\"PlayerReady\""));
         ulong status = 9;
-        In(g, "b", id).OnChangeCustomPlayerStatus += e => status = e.CustomPlayerStatus;
+        In(g, "b", Now.RoomInfo.Id).OnChangeCustomPlayerStatus += e => status = e.CustomPlayerStatus;
         foreach (var (text, cmd, ready) in new[] { ("准备就绪", "PlayerReady", 1UL), ("请准备", "PlayerCancelReady", 0UL) })
         {
             g.Do("readyListView.OnReadyButtonClicked");
@@ -116,7 +123,7 @@ public class ReadyRoomTests
         g.Check(g.Logged("已连接服务器"));
         host.StartCoroutine(NetworkManager.CreateRoom("甲", "{}", default, "r", Constants.PublicGameMode, 8, false, DrawGameRoomCustomProperties.GetDefault(), null));
         g.Check(g.Until(() => Now != null));
-        g.Do("readyListView.OnCopyClicked");
+        g.Get<ReadyListView>("readyListView").OnCopyClicked();
         Assert.Contains($"[@{Now.RoomInfo.Id}@]", GUIUtility.systemCopyBuffer);
         Assert.True(g.Seen("[提示] 您也可以直接粘贴分享文本！"));
         g.Get<ReadyListView>("readyListView").OnMyStateChanged(new GameStateJson { Stage = GameStateJson.GameState.PrepareTick, TotalTickTime = 5 }).MoveNext();
@@ -191,6 +198,9 @@ public class ReadyRoomTests
     public void SettingsNodeStopsAtEnds(string click, string shown)
     {
         using var g = new Game();
+        g.ToRoomList();
+        g.Do("roomListView.TryCreateRoom");
+        g.Check(g.Until(() => g.Shown("roomSettingsView")));
         var n = g.Get<RoomSettingsNode>("roomSettingsView.capacityNode");
         n.SetDataSourceAndIndex(new() { 4, 8, 12 }, 8);
         for (var i = 0; i < 3; i++) g.Do($"roomSettingsView.capacityNode.{click}");

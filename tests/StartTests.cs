@@ -42,6 +42,10 @@ public class StartTests
         Assert.True(g.Seen("[OpenURL] https://www.3839.com/a/") && !g.Active("errorDialog"));
         g.Check(g.Until(() => g.Active("errorDialog")));
         Assert.InRange(Time.realtimeSinceStartupAsDouble - t, 3, 3.1);
+        // typed lines reach no private method past the licence
+        foreach (var m in new[] { "InitHYKBSDK", "InitializeNetworkAndSDK", "TickLogic" }) g.Do("gameStateController." + m);
+        Assert.False(g.Logged("已连接服务器", 3));
+        Assert.Equal("该游戏仅授权好游快爆APP独家发布，请前往好游快爆下载安装正版游戏。", g.Text("errorDialog.text"));
         Assert.False(g.Active("startMenuStartGameButton") || g.Active("firstPrivacyWindow") || g.Seen("已连接服务器"));
     }
 

@@ -115,6 +115,7 @@ public class Transform : Component
     internal Transform p;
     internal readonly List<Transform> kids = new();
     public Vector3 localPosition, localScale = Vector3.one;
+    public Transform parent => p;
     public int childCount => kids.Count;
     public Transform GetChild(int index) => kids[index];
     public void SetAsLastSibling() { p?.kids.Remove(this); p?.kids.Add(this); }
