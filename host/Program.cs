@@ -82,10 +82,12 @@ public static class Program
                 return;
             case "draw":
                 Input.SimulateStroke();
-                GameManager.instance.DrawStroke(rest.Split(' ').Select(p => (Vector3)Vec(p)).ToArray()); return;
+                GameManager.instance.DrawStroke(rest.Split(' ').Select(p => (Vector3)Vec(p)).ToArray());
+                return;
             case "press":
                 Input.SetTouch(true);
-                if (Shown(Picker())) Picker().OnPointerDown(Ped(rest));
+                var picker = Picker();
+                if (Shown(picker)) picker.OnPointerDown(Ped(rest));
                 return;
             case "drag":
                 Input.SetTouch(true);

@@ -289,7 +289,7 @@ sealed class MgobeService : IDisposable
         switch ((string)command["Command"])
         {
             case "GetCurrentStage":
-                ToSender(c, room, State(room, Now()));
+                ToSender(c, room, State(room));
                 break;
             case "PlayerSubmitPaint":
                 var index = (int)args["index"];
@@ -297,7 +297,7 @@ sealed class MgobeService : IDisposable
                 room.Paints[me][index] = (string)args["paint"];
                 break;
             case "FetchPaintCache":
-                var state = State(room, Now());
+                var state = State(room);
                 state["RewindingPaints"] = new JObject(args.Select(t => (string)t).Distinct().Select(id => new JProperty(id,
                     room.Paints.TryGetValue(id, out var chunks) && chunks.All(x => x != null)
                         ? JObject.FromObject(new { ConfirmState = 1, Paint = chunks })
@@ -309,13 +309,17 @@ sealed class MgobeService : IDisposable
 
     // Version = the leading number of the room type ("7;jielong" -> 7), i.e. the game version that made the room;
     // stamped with the server time at which it is sent, as GameStateController.Test stamps the states it injects
-    static JObject State(RoomData room, long now) => new()
+    static JObject State(RoomData room)
     {
-        ["Stage"] = 0,
-        ["Version"] = int.TryParse(new string(room.Type.TakeWhile(char.IsDigit).ToArray()), out var v) ? v : 0,
-        ["StartServerUTC"] = now,
-        ["CurrentServerUTC"] = now,
-    };
+        var now = Now();
+        return new()
+        {
+            ["Stage"] = 0,
+            ["Version"] = int.TryParse(new string(room.Type.TakeWhile(char.IsDigit).ToArray()), out var v) ? v : 0,
+            ["StartServerUTC"] = now,
+            ["CurrentServerUTC"] = now,
+        };
+    }
 
     void ToSender(Conn c, RoomData room, JObject state) =>
         outbox.Add((c, JsonConvert.SerializeObject(new { Bst = "RecvFromGameSvrBst", Data = new { RoomId = room.Id, Data = state.ToString(Formatting.None) } })));
