@@ -67,7 +67,7 @@ public class BanStateChecker : MonoBehaviour
             {
                 string str;
                 // At most three queries: a -1 result waits 8 unscaled seconds and tries again, and
-                // a 0 result ends the loop.
+                // a 0 result or a ban ends the loop.
                 for (int i = 0; i < 3; i++)
                 {
                     
@@ -115,6 +115,7 @@ public class BanStateChecker : MonoBehaviour
                         {
                             yield return NetworkManager.LeaveRoom();
                         }
+                        break;
                     }
                 }
             }

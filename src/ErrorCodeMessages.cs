@@ -41,7 +41,8 @@ public class ErrorCodeMessages : MonoBehaviour
         }
 
         instance = this;
-        Debug.Log("更新ErrorCode成功");
+        if (task.IsFaulted) Debug.LogException(task.Exception);
+        else Debug.Log("更新ErrorCode成功");
     }
 
     void OnDestroy()

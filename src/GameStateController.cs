@@ -709,8 +709,11 @@ public class GameStateController : MonoBehaviour
                 {
                     yield return NetworkManager.LeaveRoom();
                 }
+                yield break;
             }
         }
+        // 三次都查询失败时不阻塞启动，之后由BanStateChecker定时再查
+        checkBanOK = true;
     }
 
     private bool checkBanOK;
@@ -1028,12 +1031,13 @@ public class GameStateController : MonoBehaviour
 
                 if (cachedPaints != null && cachedPaints.Count > 0)
                 {
-                    foreach (var kv in cachedPaints)
+                    // 解析时Update可能写入新的缓存，因此遍历副本，只移除已解析的
+                    foreach (var kv in new List<KeyValuePair<string, String[]>>(cachedPaints))
                     {
                         Debug.Log($"解析缓存中玩家={kv.Key}的图像");
                         yield return AddRewindPaintCache(kv.Key, kv.Value);
+                        cachedPaints.Remove(kv.Key);
                     }
-                    cachedPaints.Clear();
                 }
 
                 yield return transitionManager.SwitchGameState(state);

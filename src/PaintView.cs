@@ -197,7 +197,7 @@ public class PaintView : FadeableView
             {
                 var next = result[i];
                 int requiredSize = current.EstimateLineDataSize(next);
-                if (electedSize + requiredSize <= 500)
+                if (electedSize == 0 || electedSize + requiredSize <= 500)
                 {
                     electedSize += requiredSize;
                     endLineIndex++;
@@ -205,12 +205,12 @@ public class PaintView : FadeableView
                 }
                 else
                 {
-                    electedSize = 0;
-                    endLineIndex++;
+                    // 放不下的线留给下一块
                     current.LoadFromLines(lineDict, result, startLineIndex, endLineIndex, allocator);
 
-                    endLineIndex = 0;
-                    startLineIndex = i + 1;
+                    electedSize = requiredSize;
+                    endLineIndex = 1;
+                    startLineIndex = i;
 
                     buffer.Add(current);
                     current = default;

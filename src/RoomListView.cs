@@ -76,11 +76,9 @@ public class RoomListView : MonoBehaviour
             var clipboard = GUIUtility.systemCopyBuffer;
             if (clipboard != null)
             {
-
-                GUIUtility.systemCopyBuffer = String.Empty;
-                
                 if (clipboard.Length == 9)
                 {
+                    GUIUtility.systemCopyBuffer = String.Empty;
                     searchRoomView.cacheRoomID = clipboard;
                     StartCoroutine(TryJoinCopyRoomProcess(clipboard));
                 }
@@ -94,6 +92,7 @@ public class RoomListView : MonoBehaviour
                         int length = indexOf2 - indexOf1;
                         if (length > 4)
                         {
+                            GUIUtility.systemCopyBuffer = String.Empty;
                             var newRoomID = clipboard.Substring(indexOf1, length);
                             searchRoomView.cacheRoomID = newRoomID;
                             StartCoroutine(TryJoinCopyRoomProcess(newRoomID));                       
@@ -165,7 +164,7 @@ public class RoomListView : MonoBehaviour
             }
         }
         
-        int maxPage = bufferMaxCount.Count == 0 ? 1 : bufferMaxCount[0] / 10 + 1;
+        int maxPage = bufferMaxCount.Count == 0 ? 1 : (bufferMaxCount[0] + 9) / 10;
         var isEmptyState = buffer.Count == 0;
         emptyAlert.enabled = isEmptyState;
         randomJoinButton.interactable = !isEmptyState;

@@ -102,6 +102,9 @@ public class GameTests
         Assert.False(g.Active("paintView"));
         Old($"{{\"Stage\":\"Rewinding\",\"RewindingType\":\"Paint\",\"ThisPlayerID\":\"b\",\"Paint\":[\"{gsc.defaultPaintJson}\"]}}");
         g.Check(g.Logged("解析缓存中玩家=b的图像"));
+        // another one arriving while b's drawing is still being restored
+        Old($"{{\"Stage\":\"Rewinding\",\"RewindingType\":\"Paint\",\"ThisPlayerID\":\"c\",\"Paint\":[\"{gsc.defaultPaintJson}\"]}}");
+        g.Check(g.Logged("解析缓存中玩家=c的图像"));
         Hook(g, "TestRate", () => g.Text("rewindChooseView.tipText") != "");
         Assert.Equal(DefaultPaint, Lines(g.Get<RewindChooseNode>("rewindChooseNodes1").rawImage.texture));
         Assert.True(Sent(g, $"\"FetchPaintCache\",\"Args\":[\"{Me}\"]}}"));
@@ -161,7 +164,8 @@ public class GameTests
         Assert.InRange(int.Parse(g.Text("paintCanvas.timerText")), 88, 90);
         g.Do("paintCanvas.OnSubmitClicked");
         Assert.True(g.Seen("[提示] 画布还是空的，先画点什么吧！"));
-        for (var k = 0; k < 2; k++) g.Do("draw " + string.Join(" ", Enumerable.Range(0, 60).Select(i => $"{i / 7f + k},{i % 5 / 3f}")));
+        // two strokes fit in a chunk of 500 bytes, the third starts the next
+        for (var k = 0; k < 3; k++) g.Do("draw " + string.Join(" ", Enumerable.Range(0, 25).Select(i => $"{i + 25 * k},{i % 5}")));
         g.Do("paintCanvas.OnSubmitClicked");
         g.Check(g.Until(() => Sent(g, "\"index\":1,\"count\":2")));
         string state = null;
@@ -170,6 +174,7 @@ public class GameTests
         g.Check(g.Until(() => state != null));
         var buf = new List<PaintData>();
         g.Get<PaintView>("paintView").CurrentPaintToData(buf, Allocator.Temp);
+        Assert.All(buf, d => Assert.InRange(d.ToJson().Length, 1, 500));
         Assert.Equal(buf.Select(d => d.ToJson()), JsonConvert.DeserializeObject<GameStateJson>(state).RewindingPaints[Me].Paint);
         // time running out submits what is drawn
         Hook(g, "Test {\"Stage\":\"Painting\",\"TotalTickTime\":1,\"NowRound\":3,\"Question\":\"猫\"}", () => g.Text("paintCanvas.questionText") == "猫");

@@ -153,6 +153,9 @@ public class LobbyTests
         using var g = new Game();
         var r = Room(g, "a", 8, null, true);
         g.ToRoomList();
+        g.Do("clipboard 别的文字");
+        g.Do("focus");
+        Assert.Equal("别的文字", GUIUtility.systemCopyBuffer);
         foreach (var (clip, yes) in new[] { ($"房间号：[@{r.Id}@]，复制", false), (r.Id, true) })
         {
             g.Do("clipboard " + clip);

@@ -104,6 +104,8 @@ public class StartTests
         g.Check(g.Until(() => done == 2));
         gsc.StartCoroutine(NetworkManager.MatchAndJoinRandomRoom("A", "{}", default, Constants.PublicGameMode, 4, null));
         g.Check(g.Until(() => NetworkManager.TryGetCurrentRoom(out _)));
+        var ok = typeof(GameStateController).GetField("checkBanOK", BindingFlags.NonPublic | BindingFlags.Instance);
+        if (atStart) ok.SetValue(gsc, false);
         if (tcb == "down") JsonUtility.FromJsonOverwrite("{\"devTcbURL\":\"http://127.0.0.1:1\"}", DrawGameSettings.Setting);
         gsc.StartCoroutine(Run("CheckBan", atStart ? null : BanStateChecker.Check(g.Get<ErrorDialog>("errorDialog"))));
         g.Check(g.Until(() => done == 3, 60));
@@ -111,6 +113,7 @@ public class StartTests
         Assert.Equal(tcb == "free", g.Seen("封号检查通过"));
         Assert.Equal(tcb == "ban", g.Seen("[对话框] 您的账号已被封停<br>解封日期为" + new DateTime(2100, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime().ToString(CultureInfo.CurrentCulture)));
         Assert.Equal(tcb != "ban", NetworkManager.TryGetCurrentRoom(out _));
+        Assert.Equal(tcb != "ban" || !atStart, ok.GetValue(gsc));
         g.Do("errorDialog.OnNoClicked");
         Assert.Equal(tcb == "ban", Application.quitRequested);
     }
