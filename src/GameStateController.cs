@@ -64,8 +64,8 @@ public class GameStateController : MonoBehaviour
 
     private bool messageDirty;
     private int currentRTIndex;
-    private readonly object locker = new();
-    private readonly object locker2 = new();
+    private readonly object serverDataLocker = new();
+    private readonly object chatLocker = new();
 
     private HYKBDrawGameInitListener initListener;
     private HYKBDrawGameLoginListener loginListener;
@@ -96,7 +96,7 @@ public class GameStateController : MonoBehaviour
 
     void Test(string str)
     {
-        lock (locker)
+        lock (serverDataLocker)
         {
             str = str.Replace("图片JSON", $"[\"{defaultPaintJson}\"]");
             NetworkManager.TryGetCurrentRoom(out var currentRoom);
@@ -168,7 +168,7 @@ public class GameStateController : MonoBehaviour
         
         instance = this;
         pendingData = new(32);
-        lock (locker2)
+        lock (chatLocker)
         {
             pendingChat = new(32);
         }
@@ -193,7 +193,7 @@ public class GameStateController : MonoBehaviour
         NetworkManager.onMessageFromOtherPlayer -= OnMessageFromOtherPlayer;
         NetworkManager.onMyConnectionStatusChanged -= OnMyConnectStatusChanged;
         
-        lock (locker2)
+        lock (chatLocker)
         {
             pendingChat.Clear();
         }
@@ -281,7 +281,7 @@ public class GameStateController : MonoBehaviour
 
     private void OnMessageFromServer(MGOBE.RecvFromGameSvrBst obj)
     {
-        lock (locker)
+        lock (serverDataLocker)
         {
             pendingData.Add((obj.RoomId, obj.Data));
         }
@@ -293,7 +293,7 @@ public class GameStateController : MonoBehaviour
 
     void HandleServerMessages()
     {
-        lock (locker)
+        lock (serverDataLocker)
         {
             for (int i = 0; i < pendingData.Count; i++)
             {
@@ -377,7 +377,7 @@ public class GameStateController : MonoBehaviour
     Queue<(string srcPlayerID, string message)> pendingChat;
     void OnMessageFromOtherPlayer(MGOBE.RecvFromClientBst obj)
     {
-        lock (locker2)
+        lock (chatLocker)
         {
             pendingChat.Enqueue((obj.SendPlayerId, obj.Msg));
             if (pendingChat.Count > 20)
@@ -389,7 +389,7 @@ public class GameStateController : MonoBehaviour
 
     void HandleChatMessage()
     {
-        lock (locker2)
+        lock (chatLocker)
         {
             while (pendingChat.Count > 0)
             {
@@ -456,7 +456,7 @@ public class GameStateController : MonoBehaviour
 
     public void AddSystemMessageToChatView(string message)
     {
-        lock (locker2)
+        lock (chatLocker)
         {
             pendingChat.Enqueue((null, message));
         }
@@ -826,7 +826,7 @@ public class GameStateController : MonoBehaviour
         {
             int currentVersion = roomInfo.GetRoomVersion();
             // 版本号错误
-            if (currentVersion > 0 && currentVersion != 7)
+            if (currentVersion > 0 && currentVersion != Constants.gameVersion)
             {
                 Debug.Log("游戏版本号不一致");
                 yield return NetworkManager.LeaveRoom(errorDialog);
@@ -917,10 +917,10 @@ public class GameStateController : MonoBehaviour
             if (currentInRoom)
             {
                 var json = GetCurrentState(room.RoomInfo.Id);
-                if (json.Version > 0 && json.Version != 7)
+                if (json.Version > 0 && json.Version != Constants.gameVersion)
                 {
                     // 需要更新
-                    if (json.Version > 7)
+                    if (json.Version > Constants.gameVersion)
                     {
                         Debug.Log("需要更新");
                         yield return NetworkManager.LeaveRoom();
