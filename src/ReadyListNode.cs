@@ -9,10 +9,10 @@ public class ReadyListNode : MonoBehaviour
     public ReadyListView parentView;
     public RandomSample head;
     public TextMeshProUGUI nameText;
-    public UnityEngine.UI.Image ownerIcon;
-    public UnityEngine.UI.Image kickIcon;
-    public UnityEngine.UI.Image kickRed;
-    public UnityEngine.UI.Image readyIcon;
+    public Image ownerIcon;
+    public Image kickIcon;
+    public Image kickRed;
+    public Image readyIcon;
     public Image unknownMark;
     public TrueShadow outline;
     string playerID;
@@ -64,7 +64,7 @@ public class ReadyListNode : MonoBehaviour
 
     public void OnClick()
     {
-        if (kickIcon.enabled && playerID != null && base.gameObject.activeSelf)
+        if (kickIcon.enabled && playerID != null && gameObject.activeSelf)
         {
             parentView.OnKickHeadClicked(playerID);
         }

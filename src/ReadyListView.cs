@@ -146,10 +146,10 @@ public class ReadyListView : FadeableView
         }
 
         var roomInfo = room.RoomInfo;
-        var プロパティ = string.IsNullOrEmpty(roomInfo.CustomProperties)? DrawGameRoomCustomProperties.GetDefault() : JsonConvert.DeserializeObject<DrawGameRoomCustomProperties>(roomInfo.CustomProperties);
+        var properties = string.IsNullOrEmpty(roomInfo.CustomProperties)? DrawGameRoomCustomProperties.GetDefault() : JsonConvert.DeserializeObject<DrawGameRoomCustomProperties>(roomInfo.CustomProperties);
 
         roomIDText.text = $"房间号：{roomInfo.Id}";
-        string dictDisplayName = プロパティ.dictName;
+        string dictDisplayName = properties.dictName;
         if (!dictDisplayName.Equals("Default", StringComparison.OrdinalIgnoreCase))
             dictionaryText.text = dictDisplayName;
         else
