@@ -120,7 +120,7 @@ public class EmptyInputHandler : MonoBehaviour
         {
             return;
         }
-        if (!(this.currentCoroutine is null))
+        if (this.currentCoroutine is not null)
         {
             Debug.LogWarning("当前正在执行切换房主的指令，暂时无法再次执行另一个指令");
             return;

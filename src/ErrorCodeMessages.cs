@@ -29,10 +29,10 @@ public class ErrorCodeMessages : MonoBehaviour
     /// </summary>
     IEnumerator Start()
     {
-        var str = textAsset.bytes;//不允许子线程访问非本线程的引用类型
+        var bytes = textAsset.bytes;//不允许子线程访问非本线程的引用类型
         
         //启动线程
-        var task = Task.Run(() => Init(str));
+        var task = Task.Run(() => Init(bytes));
         // Polls once per frame. Canceled and Faulted rank above RanToCompletion in TaskStatus, so
         // the loop also ends on failure, and instance is still set then.
         while (task.Status < TaskStatus.RanToCompletion)
@@ -64,12 +64,12 @@ public class ErrorCodeMessages : MonoBehaviour
         {
             while (sr.Peek() != -1) //不为-1时，继续读取
             {
-                string one = sr.ReadLine();
-                string str = sr.ReadLine();
+                string code = sr.ReadLine();
+                string message = sr.ReadLine();
                 // int.Parse throws on a non-numeric code line and Add throws on a repeated code;
                 // either one stops the load, keeping the entries read so far. An odd last line
                 // gets a null message.
-                msg.Add(int.Parse(one), str);
+                msg.Add(int.Parse(code), message);
             }
         }
     }

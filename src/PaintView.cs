@@ -31,8 +31,7 @@ public class PaintView : FadeableView
         lineDict = new Dictionary<Material, int>();
         for (int i = 0; i < lineMaterials.Length; i++)
         {
-            Material lineMaterial = lineMaterials[i];
-            lineDict.Add(lineMaterial, i);
+            lineDict.Add(lineMaterials[i], i);
         }
     }
 
@@ -150,7 +149,7 @@ public class PaintView : FadeableView
         yield return selectWordView.Hide();
 
         yield return paintCanvas.FadeOut(0f, 0.1f, false);
-        var answers = (string[])null;
+        string[] answers = null;
         foreach (var paint in state.Paints)
         {
             answers = paint.Value;

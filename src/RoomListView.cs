@@ -200,15 +200,15 @@ public class RoomListView : MonoBehaviour
             UserInfo.SetHYKBInfo(HykbPlatform.getUser());
         }
         
-        var disiredRoomSize = Random.Range(0, 4) switch
+        var desiredRoomSize = Random.Range(0, 4) switch
         {
             0 or 1 => 8,
             2 => 12,
             _ => 4,
         };
-        Debug.Log($"尝试随机匹配一个大小为{disiredRoomSize}的房间");
+        Debug.Log($"尝试随机匹配一个大小为{desiredRoomSize}的房间");
         
-        yield return NetworkManager.MatchAndJoinRandomRoom(UserInfo.userCustomName, UserInfo.GetProperty(true), mask, Constants.PublicGameMode, (uint)disiredRoomSize, errorDialog);
+        yield return NetworkManager.MatchAndJoinRandomRoom(UserInfo.userCustomName, UserInfo.GetProperty(true), mask, Constants.PublicGameMode, (uint)desiredRoomSize, errorDialog);
         
         isRequiringConnectionBlock = false;
         connectionCircle.ReleaseCircle();
@@ -317,8 +317,8 @@ public class RoomListView : MonoBehaviour
         (bool have, bool confirm) response = new(false, false);
         var confirmedProperty = DrawGameRoomCustomProperties.GetDefault();
         var isPublic = false;
-        var capacity = 8;
-        roomSettingsView.SyncSettings(false, true, true, 8, DrawGameRoomCustomProperties.GetDefault(), ((confirm, isRoomPublic, roomCapacity, p) =>
+        var capacity = Constants.DefaultNewRoomCapacity;
+        roomSettingsView.SyncSettings(false, true, true, Constants.DefaultNewRoomCapacity, DrawGameRoomCustomProperties.GetDefault(), ((confirm, isRoomPublic, roomCapacity, p) =>
         {
             response = new(true, confirm);
             confirmedProperty = p;

@@ -20,20 +20,20 @@ public class RoomSettingsNode : MonoBehaviour
         return dataSource[currentDataIndex];
     }
     
-    public void SetDataSourceAndIndex(List<object> _data, object nowData)
+    public void SetDataSourceAndIndex(List<object> data, object nowData)
     {
-        var _nowState = _data.IndexOf(nowData);
+        var index = data.IndexOf(nowData);
 
-        if (_nowState < 0 || _nowState >= _data.Count)
+        if (index < 0 || index >= data.Count)
         {
-            _nowState = 0;
+            index = 0;
         }
             
-        currentDataIndex = _nowState;
+        currentDataIndex = index;
         
         dataSource ??= new ();
         dataSource.Clear();
-        dataSource.AddRange(_data);
+        dataSource.AddRange(data);
         OnIndexChanged();
     }
 
@@ -44,14 +44,14 @@ public class RoomSettingsNode : MonoBehaviour
             throw new System.InvalidOperationException("必须先设置DataSource，才能调用SetIndex方法");
         }
         
-        var _nowState = dataSource.IndexOf(nowData);
+        var index = dataSource.IndexOf(nowData);
 
-        if (_nowState < 0 || _nowState >= dataSource.Count)
+        if (index < 0 || index >= dataSource.Count)
         {
-            _nowState = 0;
+            index = 0;
         }
             
-        currentDataIndex = _nowState;
+        currentDataIndex = index;
 
         OnIndexChanged();
     }
