@@ -247,7 +247,7 @@ public class GameScene
         string J(object o) => JsonConvert.SerializeObject(o ?? "");
         var gsc = (GameStateController)Objects["gameStateController"];
         foreach (var (field, json) in tests)
-            typeof(GameStateController).GetField(field).SetValue(gsc, json.Insert(1, "\"Version\":7,")
+            typeof(GameStateController).GetField(field).SetValue(gsc, json.Insert(1, $"\"Version\":{Constants.gameVersion},")
                 .Replace("@me", J(me))
                 .Replace("@prev", J(i < 0 ? null : seen[(i + seen.Count - 1) % seen.Count]))
                 .Replace("@other", J(seen.FirstOrDefault(x => x != me) ?? me))
